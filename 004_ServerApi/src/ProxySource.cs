@@ -1,0 +1,8 @@
+namespace ServerApi
+{
+    public enum ProxySource
+    {
+        System = 0,
+        Manual = 1
+    }
+}

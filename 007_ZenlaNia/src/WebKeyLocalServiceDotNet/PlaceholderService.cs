@@ -1,0 +1,12 @@
+namespace WebKeyLocalServiceDotNet
+{
+    /// <summary>
+    /// Has no members; the constructor does nothing.
+    /// </summary>
+    public class PlaceholderService
+    {
+        public PlaceholderService()
+        {
+        }
+    }
+}
