@@ -402,7 +402,7 @@ namespace Service.SecurityKeys
                         Suprema.SupremaFingerprintTemplate template = _supremaApi.GetFingerprintTemplate(30 * 1000);
 
                         KeepAliveType = Fido.CTAP.KeepAliveType.UpVerification;
-                        if (template.StatusCode == Suprema.SupremaScannerStatusCode.SUCCESS)
+                        if (template.StatusCode == Suprema.SupremaScannerStatusCode.OK)
                         {
                             return Utilities.Utils.ByteArrayToHexStringWithSize(template.Data, template.Size);
                         }

@@ -504,7 +504,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
                         _isScanning = true;
                         fingerprintTemplate = _supremaApi.GetFingerprintTemplate(SupremaBiometricEnrollmentWindow.EnrollmentInstance.EnrollmentTimeout);
                         _isScanning = false;
-                        if (fingerprintTemplate.StatusCode == SupremaScannerStatusCode.Success)
+                        if (fingerprintTemplate.StatusCode == SupremaScannerStatusCode.OK)
                         {
                             if (fingerprintTemplate.IsQualityValid)
                             {
@@ -546,7 +546,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
                 if (_isScanning)
                 {
                     SupremaScannerStatusCode supremaScanneAbortStatus = _supremaApi.AbortScanning();
-                    if (supremaScanneAbortStatus != SupremaScannerStatusCode.Success)
+                    if (supremaScanneAbortStatus != SupremaScannerStatusCode.OK)
                         Logger.Log.Error(string.Format("Could not abort scanner capturing. Error: {0}", supremaScanneAbortStatus));
                 }
             });
@@ -659,7 +659,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
                     supremaVerificationResponce = _supremaApi.VerifyFingerprintTemplate(template, _finalEnrollmentFingerprintTemplateCollection[i].Data);
                     // Only a successful and verified response counts as a match; any other status
                     // moves on to the next stored template.
-                    if (supremaVerificationResponce.StatusCode == SupremaMatcherStatucCode.Success && supremaVerificationResponce.Verified == true)
+                    if (supremaVerificationResponce.StatusCode == SupremaMatcherStatucCode.OK && supremaVerificationResponce.Verified == true)
                         return true;
                 }
                 catch (Exception ex)
