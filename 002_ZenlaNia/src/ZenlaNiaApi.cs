@@ -870,61 +870,51 @@ namespace ZenlaNia
                 switch (notificationData.NotificationType)
                 {
 
-                    case NotificationData.NotificationTypeEnum.PROMPT:
+                    case NotificationData.NotificationTypeEnum.ShowPrompt:
                         Log.Info("WEB-key PromptType: " + notificationData.PromptType);
 
                         switch (notificationData.PromptType)
                         {
 
-                            case NotificationData.PromptTypeEnum.NONE:
 
-                                break;
-
-                            case NotificationData.PromptTypeEnum.FRAME:
+                            case NotificationData.PromptTypeEnum.PlaceFinger:
                                 Console.WriteLine("Please place your finger on the reader.");
 
                                 break;
 
-                            case NotificationData.PromptTypeEnum.BAD_IMAGE:
+                            case NotificationData.PromptTypeEnum.BadImage:
                                 string badimage;
                                 switch (notificationData.PromptSubtype)
                                 {
-                                    case NotificationData.PromptSubtypeEnum.BAD_IMAGE:
 
-                                        break;
-
-                                    case NotificationData.PromptSubtypeEnum.LOW_QUALITY_IMAGE:
+                                    case NotificationData.PromptSubtypeEnum.LowQuality:
                                         badimage = "Low quality fingerprint image.";
                                         Log.Error(badimage);
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_VERY_DRY:
+                                    case NotificationData.PromptSubtypeEnum.ImageTooDry:
                                         badimage = "The fingerprint image is too dry.";
                                         Log.Error(badimage);
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_VERY_WET:
+                                    case NotificationData.PromptSubtypeEnum.ImageTooWet:
                                         badimage = "The fingerprint image is too wet.";
                                         Log.Error(badimage);
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_TOO_SMALL:
+                                    case NotificationData.PromptSubtypeEnum.ImageNotEnoughArea:
                                         badimage = "There is not enough fingerprint area.";
                                         Log.Error(badimage);
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_TOO_LARGE:
+                                    case NotificationData.PromptSubtypeEnum.ImageTooMuchFingertip:
                                         badimage = "There is too much finger tip.";
                                         Log.Error(badimage);
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.BAD_QUALITY_IMAGE:
-                                        badimage = "Low quality fingerprint image.";
-                                        Log.Error(badimage);
-                                        break;
 
-                                    case NotificationData.PromptSubtypeEnum.FINGER_TOO_FAR_RIGHT:
+                                    case NotificationData.PromptSubtypeEnum.ImageMoveRight:
                                         Console.WriteLine("Move finger to the right.");
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_TOO_FAR_UP:
+                                    case NotificationData.PromptSubtypeEnum.ImageMoveUp:
                                         Console.WriteLine("Move finger up.");
                                         break;
-                                    case NotificationData.PromptSubtypeEnum.FINGER_TOO_FAR_DOWN:
+                                    case NotificationData.PromptSubtypeEnum.ImageMoveDown:
                                         Console.WriteLine("Move finger down.");
                                         break;
                                     default:
@@ -933,15 +923,15 @@ namespace ZenlaNia
                                 }
                                 break;
 
-                            case NotificationData.PromptTypeEnum.STATUS:
+                            case NotificationData.PromptTypeEnum.Status:
 
                                 switch (notificationData.PromptSubtype)
                                 {
-                                    case NotificationData.PromptSubtypeEnum.IDENTIFYING:
+                                    case NotificationData.PromptSubtypeEnum.Identifying:
                                         Console.WriteLine("Identifying...");
                                         break;
 
-                                    case NotificationData.PromptSubtypeEnum.PROCESSING_IMAGE:
+                                    case NotificationData.PromptSubtypeEnum.Processing:
                                         Console.WriteLine("Processing the image...");
                                         break;
 
@@ -960,10 +950,10 @@ namespace ZenlaNia
                         }
                         break;
 
-                    case NotificationData.NotificationTypeEnum.FRAME:
+                    case NotificationData.NotificationTypeEnum.ShowImage:
                         break;
 
-                    case NotificationData.NotificationTypeEnum.ALIAS:
+                    case NotificationData.NotificationTypeEnum.IdentificationComplete:
                         if (webKeyCurrentOp == WebKeyOp.AliasStart)
                         {
                             try
@@ -1030,7 +1020,7 @@ namespace ZenlaNia
 
                         break;
 
-                    case NotificationData.NotificationTypeEnum.ENROLLMENT:
+                    case NotificationData.NotificationTypeEnum.EnrollmentComplete:
                         Log.Info("WEB-key reports a successful enrollment for user: " + notificationData.PersonID);
                         webKeyCurrentOp = WebKeyOp.None;
                         webKeyNextOp = WebKeyOp.None;
@@ -1041,11 +1031,13 @@ namespace ZenlaNia
                         break;
 
 
-                    case NotificationData.NotificationTypeEnum.NONE:
+                    case NotificationData.NotificationTypeEnum.OpComplete:
                         switch (webKeyCurrentOp)
                         {
                             case WebKeyOp.AddUser:
                                 Log.Info("WEB-key reports it successfully added user: " + _personID);
+                                _userAdded = true;
+                                _userAddingComplete = true;
                                 break;
 
                             case WebKeyOp.DeleteUser:
@@ -1055,15 +1047,14 @@ namespace ZenlaNia
                                 break;
                         }
 
-                        // A NONE notification ends the current step, and StartNextOp launches
+                        // An OpComplete notification ends the current step, and StartNextOp launches
                         // whatever was queued. For example, after AddPerson in AddUserEnroll, the
-                        // queued op is EnrollmentStart. AddUser itself sets no completion flag
-                        // here.
+                        // queued op is EnrollmentStart; a plain AddUser is complete here.
                         StartNextOp();
                         break;
 
 
-                    case NotificationData.NotificationTypeEnum.REMOTE_SUBMIT:
+                    case NotificationData.NotificationTypeEnum.SubmitDataToRemoteApp:
 
                         Action<byte[]> action = SubmitWebKeyTransaction;
                         // BeginInvoke runs SubmitWebKeyTransaction on a thread-pool thread, so the
@@ -1074,7 +1065,7 @@ namespace ZenlaNia
 
                         break;
 
-                    case NotificationData.NotificationTypeEnum.ERROR:
+                    case NotificationData.NotificationTypeEnum.Error:
                         Log.Error("WEB-key reports an error: " + notificationData.ErrorCode + ", " + notificationData.ErrorMessage);
 
                         // Null marks an error and is kept apart from false. Identify maps null to
@@ -1170,7 +1161,7 @@ namespace ZenlaNia
 
                         break;
 
-                    case NotificationData.NotificationTypeEnum.LAUNCH_SERVICE_UI:
+                    case NotificationData.NotificationTypeEnum.LoadHTML:
                         // The service UI is shown on a new thread so the callback can return and
                         // release its lock; the lambda reads HTML and skin size from this
                         // notificationData when the thread runs.
@@ -1293,7 +1284,7 @@ namespace ZenlaNia
                 try
                 {
                     Log.Info("Starting 'Passthrough' WEB-key identification process.");
-                    webKeySession.CreateTransactionRequest(Session.TransactionType.IDENTIFICATION_REQUEST, args);
+                    webKeySession.CreateTransactionRequest(Session.TransactionType.Identification, args);
                     Log.Info("'Passthrough' WEB-key identification process started.");
                 }
                 catch (WebKeyException ex)
@@ -1463,7 +1454,7 @@ namespace ZenlaNia
                 try
                 {
                     Log.Info("Starting 'Passthrough' WEB-key enrollment process.");
-                    webKeySession.CreateTransactionRequest(Session.TransactionType.ENROLLMENT_REQUEST, args);
+                    webKeySession.CreateTransactionRequest(Session.TransactionType.Enrollment, args);
 
                 }
                 catch (WebKeyException ex)
@@ -1517,7 +1508,7 @@ namespace ZenlaNia
                 try
                 {
                     Log.Info("Starting 'Passthrough' WEB-key alias search process.");
-                    webKeySession.CreateTransactionRequest(Session.TransactionType.ALIAS_SEARCH_REQUEST, args);
+                    webKeySession.CreateTransactionRequest(Session.TransactionType.AliasSearch, args);
 
                 }
                 catch (WebKeyException ex)

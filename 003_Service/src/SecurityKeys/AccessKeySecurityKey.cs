@@ -81,7 +81,7 @@ namespace Service.SecurityKeys
                 Logger.Log.Info("Starting in ZenlaNia mode.");
                 Config.ZenlaNiaConfig bc = ServiceManager.Service.GlobalConfig.ZenlaNiaConfiguration;
 
-                _zenlaNiaApi = new ZenlaNia.ZenlaNiaApi(ZenlaNia.ZenlaNiaApi.DaldaBexWorkingEnvironment.JalriraSolutions, new ZenlaNia.Configuration.Config(bc.ProxyURL, bc.TransactionKey, (ZenlaNia.Configuration.Config.ProxyTypeEnum)bc.ProxyType));
+                _zenlaNiaApi = new ZenlaNia.ZenlaNiaApi(ZenlaNia.ZenlaNiaApi.DaldaBexWorkingEnvironment.Authentication, new ZenlaNia.Configuration.Config(bc.ProxyURL, bc.TransactionKey, (ZenlaNia.Configuration.Config.ProxyTypeEnum)bc.ProxyType));
             }
             else if (_mode == Config.AccesskeyMode.Suprema)
             {

@@ -117,9 +117,9 @@ namespace Accesskey.Utilities
             {
                 // Setting the DaldaBex working environment to On Premise
                 if (_accesskeyConfig.ZenlaNiaConfiguration == null)
-                    _zenlaNiaApi = new ZenlaNiaApi(ZenlaNiaApi.DaldaBexWorkingEnvironment.OnPremise);
+                    _zenlaNiaApi = new ZenlaNiaApi(ZenlaNiaApi.DaldaBexWorkingEnvironment.Enrollment);
                 else
-                    _zenlaNiaApi = new ZenlaNiaApi(ZenlaNiaApi.DaldaBexWorkingEnvironment.OnPremise, 
+                    _zenlaNiaApi = new ZenlaNiaApi(ZenlaNiaApi.DaldaBexWorkingEnvironment.Enrollment, 
                                     new ZenlaNia.Configuration.Config(_accesskeyConfig.ZenlaNiaConfiguration.ProxyURL, 
                                                                     _accesskeyConfig.ZenlaNiaConfiguration.TransactionKey, 
                                                                     (ZenlaNia.Configuration.Config.ProxyTypeEnum)_accesskeyConfig.ZenlaNiaConfiguration.ProxyType));
@@ -150,7 +150,7 @@ namespace Accesskey.Utilities
         {
             Logger.Log.Info("Pre-enrollment is required. Checking for existence of the user in ZenlaNia database...");
             ZenlaNiaIdentificationResponse identifyStatus = _zenlaNiaApi.Identify(timeout);
-            if (identifyStatus.StatusCode == ZenlaNiaStatusCode.SUCCESS)
+            if (identifyStatus.StatusCode == ZenlaNiaStatusCode.Success)
             {
                 // The finalize payload is the existing ZenlaNia ID, not the challenge as in a new
                 // enrollment.
@@ -172,7 +172,7 @@ namespace Accesskey.Utilities
                 AbortEnrollment();
                 throw new Exception("Could not finalize the enrollment!");
             }
-            else if(identifyStatus.StatusCode == ZenlaNiaStatusCode.CANCELED_BY_USER)
+            else if(identifyStatus.StatusCode == ZenlaNiaStatusCode.PersonNotFound)
             {
                 return false;
             }
@@ -201,8 +201,8 @@ namespace Accesskey.Utilities
             Logger.Log.Info("Enrolling...");
             // The challenge is used as the ZenlaNia user key, which is why cleanup deletes by the
             // challenge.
-            ZenlaNiaStatusCode enrollStatus = _zenlaNiaApi.Enroll(_challenge, EnrollmentTimeout, string.Empty, ZenlaNiaApi.AliasOptions.AcceptZenlaNiaGeneratedAlias);
-            if (enrollStatus == ZenlaNiaStatusCode.SUCCESS)
+            ZenlaNiaStatusCode enrollStatus = _zenlaNiaApi.Enroll(_challenge, EnrollmentTimeout, string.Empty, ZenlaNiaApi.AliasOptions.CheckAliasEnrollAlways);
+            if (enrollStatus == ZenlaNiaStatusCode.Success)
             {
                 string[] finalizeArgumets = new string[] { _challenge };
                 do
@@ -222,7 +222,7 @@ namespace Accesskey.Utilities
                 AbortEnrollment();
                 // Ten-second timeout for the delete; a failure only warns, and the exception is
                 // still thrown.
-                if (_zenlaNiaApi.DeleteUser(_challenge, 10000) != ZenlaNiaStatusCode.SUCCESS)
+                if (_zenlaNiaApi.DeleteUser(_challenge, 10000) != ZenlaNiaStatusCode.Success)
                 {
                     MessageBox.Show("The user was enrolled in ZenlaNia database but could not be deleted.\nMake sure you remove it mannually or do the next attempt with Pre-enrollment!", 
                                         "DaldaBex Accesskey", MessageBoxButton.OK, MessageBoxImage.Warning);

@@ -19,8 +19,21 @@ namespace ZenlaNia.WebKeyLocalService
         /// </summary>
         public LocalService()
         {
-            // Zero until a port is set; nothing shown here assigns one, and the property is
-            // read-only.
+            // Zero until Start sets the port; the property is read-only.
+            _apiPort = 0;
+        }
+
+        /// <summary>
+        /// Starts the installed WebKey Local Service and takes the port it answers on.
+        /// </summary>
+        public void Start()
+        {
+            Session.CheckError(Module1.WKServiceStart(WK_SERVICE.Local, out _apiPort));
+        }
+
+        public void Stop()
+        {
+            Session.CheckError(Module1.WKServiceStop(WK_SERVICE.Local));
             _apiPort = 0;
         }
 
