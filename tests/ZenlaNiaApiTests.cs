@@ -7,18 +7,18 @@ using Environment = ZenlaNia.ZenlaNiaApi.DaldaBexWorkingEnvironment;
 
 namespace Tests
 {
-    /// <summary>ZenlaNiaApi's jobs on the stand-in WEB-key library, Standard proxy type.</summary>
-    public class ZenlaNiaApiTests : IDisposable
+    /// <summary>A person store and fingers of its own for each test, on the stand-in WEB-key library.</summary>
+    public abstract class WebKeyTestBase : IDisposable
     {
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "webkey-tests-" + Guid.NewGuid().ToString("N"));
 
-        public ZenlaNiaApiTests()
+        protected WebKeyTestBase()
         {
             Directory.CreateDirectory(Dir);
             System.Environment.SetEnvironmentVariable("WEBKEY_STORE", Path.Combine(Dir, "persons.txt"));
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             System.Environment.SetEnvironmentVariable("WEBKEY_STORE", null);
             System.Environment.SetEnvironmentVariable("WEBKEY_FINGER", null);
@@ -31,7 +31,11 @@ namespace Tests
             File.WriteAllText(path, "ridges of " + name);
             System.Environment.SetEnvironmentVariable("WEBKEY_FINGER", path);
         }
+    }
 
+    /// <summary>ZenlaNiaApi's jobs on the stand-in WEB-key library, Standard proxy type.</summary>
+    public class ZenlaNiaApiTests : WebKeyTestBase
+    {
         [Fact]
         public void EnrolledFingerIsIdentifiedVerifiedAndGoneAfterDelete()
         {

@@ -1594,8 +1594,8 @@ namespace ZenlaNia
 
                 if (proxyResponse.ErrorCode != 0)
                 {
-                    // A no-match result from the proxy is logged on its own, but either way the op
-                    // state is cleared and no outcome flag is set.
+                    // A no-match result from the proxy is logged on its own; either way the error goes
+                    // to the notification callback, which gives no match as PersonNotFound.
                     if (proxyResponse.ErrorCode == WebKeyException.NO_MATCH)
                     {
                         Log.Error("Authentication failed. No record match found.");
@@ -1605,16 +1605,14 @@ namespace ZenlaNia
                         Log.Error("WEB-key operation failed: " + proxyResponse.ErrorMessage);
                     }
 
-                    webKeyCurrentOp = WebKeyOp.None;
-                    webKeyNextOp = WebKeyOp.None;
+                    MyNotifyCallback(null, new NotificationData { NotificationType = NotificationData.NotificationTypeEnum.Error, ErrorCode = proxyResponse.ErrorCode, ErrorMessage = proxyResponse.ErrorMessage });
                 }
                 else
                 {
-                    // The smart path clears the op state here and sets no completion or outcome
-                    // flags itself.
+                    // The smart path hands the proxy's outcome to the notification callback, which
+                    // sets the completion and outcome flags and clears the op state.
                     Log.Info("Submission of the WEB-key transaction data completed for user: " + proxyResponse.PersonID);
-                    webKeyCurrentOp = WebKeyOp.None;
-                    webKeyNextOp = WebKeyOp.None;
+                    MyNotifyCallback(null, new NotificationData { NotificationType = webKeyCurrentOp == WebKeyOp.EnrollmentStart ? NotificationData.NotificationTypeEnum.EnrollmentComplete : NotificationData.NotificationTypeEnum.IdentificationComplete, PersonID = proxyResponse.PersonID });
                 }
             }
             else
