@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using WebKeyProxy;
 using ZenlaNia;
 using Xunit;
@@ -16,10 +14,7 @@ namespace Tests
 
         public ZenlaNiaProxyTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = Stands.FreePort();
             _proxy = new WebKeyProxyServer(port);
             _proxyURL = string.Format("http://127.0.0.1:{0}/WebKeyProxy/WebKeyProxy", port);
         }
