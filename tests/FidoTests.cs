@@ -1,0 +1,159 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using DB.Model;
+using Fido.Command;
+using Fido.CTAP;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using PeterO.Cbor;
+using Xunit;
+
+namespace Tests
+{
+    public class FidoTests : IDisposable
+    {
+        static readonly X9ECParameters Curve = ECNamedCurveTable.GetByName("P-256");
+        readonly string _id = "fido-" + Guid.NewGuid().ToString("N");
+        readonly string _credentialId = Guid.NewGuid().ToString("N");
+        readonly AsymmetricCipherKeyPair _credentialKey = NewKey();
+
+        static AsymmetricCipherKeyPair NewKey()
+        {
+            var generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(new ECDomainParameters(Curve), new SecureRandom()));
+            return generator.GenerateKeyPair();
+        }
+
+        static byte[] Sha256(byte[] data) { using (var sha = SHA256.Create()) return sha.ComputeHash(data); }
+        static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
+
+        /// <summary>A security key with an offline credential for example.com, its PIN "1234" and 3 retries.</summary>
+        public FidoTests()
+        {
+            new Credential { Id = _credentialId, RPId = "example.com", UserId = "0707", SignCount = "5", PrivateKey = ((ECPrivateKeyParameters)_credentialKey.Private).D.ToString(16) }.Save();
+            new SecurityKey { Id = _id, CredentialId = _credentialId, Pin = Hex(Sha256(Encoding.UTF8.GetBytes("1234")).Take(16).ToArray()), Retries = "3", MaxAttempts = "3", PinStatus = true, ExpireTime = DateTime.Now.AddDays(1).ToString() }.Save();
+        }
+
+        public void Dispose()
+        {
+            SecurityKey.Delete(_id);
+            Credential.Delete(_credentialId);
+        }
+
+        static byte[] GetAssertion(string rpId, byte[] clientDataHash, byte[] pinAuth = null)
+        {
+            CBORObject request = CBORObject.NewMap().Add(1, rpId).Add(2, clientDataHash);
+            if (pinAuth != null)
+                request.Add(6, pinAuth).Add(7, 1);
+            return request.EncodeToBytes();
+        }
+
+        [Fact]
+        public void RequestOverSeveralReportsReassemblesAndALongAnswerSplitsBack()
+        {
+            byte[] channel = { 1, 2, 3, 4 };
+            byte[] payload = new byte[] { 0x02 }.Concat(GetAssertion("example.com", new byte[32])).Concat(new byte[100]).ToArray();
+            var reports = new CtapHid(channel, CtapHidUtils.CTAPHID_CBOR, (byte)(payload.Length >> 8), (byte)payload.Length, payload).ToPackets();
+            Assert.True(reports.Count > 2 && reports.All(r => r.Length == 64));
+
+            var received = new CtapHid(reports[0]);
+            Assert.False(CtapHidUtils.IsPacketReceivedCompletely(received));
+            foreach (byte[] report in reports.Skip(1))
+                received.Append(report);
+            Assert.True(CtapHidUtils.IsPacketReceivedCompletely(received));
+            Assert.Equal(payload, received.Data);
+            Assert.True(CtapHidUtils.IsGetAssertion(received));
+            Assert.Throws<CTAPException>(() => new CtapHid(reports[0]).Append(reports[2]));
+        }
+
+        [Fact]
+        public void InitAnswerEchoesTheNonceOnANewChannel()
+        {
+            byte[] nonce = { 9, 8, 7, 6, 5, 4, 3, 2 };
+            CtapHid answer = CtapHidUtils.MakeInitResponse(new CtapHid(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, CtapHidUtils.CTAPHID_INIT, 0, 8, nonce), "AccessKey");
+            Assert.Equal(nonce, answer.Data.Take(8));
+            Assert.NotEqual(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, answer.Data.Skip(8).Take(4));
+        }
+
+        [Fact]
+        public void OfflineAssertionVerifiesWithTheCredentialKeyAndCountsUp()
+        {
+            byte[] clientDataHash = Sha256(new byte[] { 1 });
+            CBORObject answer = new GetAssertionCommand(_id).Process(GetAssertion("example.com", clientDataHash));
+            byte[] authData = answer[2].GetByteString();
+            Assert.Equal(6, (authData[33] << 24) | (authData[34] << 16) | (authData[35] << 8) | authData[36]);
+            Assert.Equal("6", Credential.FindById(_credentialId).SignCount);
+
+            ISigner verifier = SignerUtilities.GetSigner("SHA-256withECDSA");
+            verifier.Init(false, _credentialKey.Public);
+            byte[] signed = authData.Concat(clientDataHash).ToArray();
+            verifier.BlockUpdate(signed, 0, signed.Length);
+            Assert.True(verifier.VerifySignature(answer[3].GetByteString()));
+            Assert.False(CtapHidUtils.HasUV(new CtapHid(new byte[4], CtapHidUtils.CTAPHID_CBOR, answer), CtapHidUtils.PacketType.Response));
+        }
+
+        /// <summary>The platform side of PIN protocol one: the token for a PIN, or the authenticator's error.</summary>
+        byte[] GetPinToken(string pin)
+        {
+            CBORObject agreement = new ClientPinCommand(_id).Process(CBORObject.NewMap().Add(1, 1).Add(2, 2).EncodeToBytes())[1];
+            var authenticatorKey = new ECPublicKeyParameters(Curve.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, agreement[-2].GetByteString()), new Org.BouncyCastle.Math.BigInteger(1, agreement[-3].GetByteString())), new ECDomainParameters(Curve));
+            AsymmetricCipherKeyPair platform = NewKey();
+            var ecdh = new ECDHBasicAgreement();
+            ecdh.Init(platform.Private);
+            byte[] shared = Sha256(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, ecdh.CalculateAgreement(authenticatorKey)));
+            var q = ((ECPublicKeyParameters)platform.Public).Q.Normalize();
+            using (var aes = Aes.Create())
+            {
+                aes.Padding = PaddingMode.None;
+                aes.Key = shared;
+                aes.IV = new byte[16];
+                byte[] pinHashEnc = aes.CreateEncryptor().TransformFinalBlock(Sha256(Encoding.UTF8.GetBytes(pin)), 0, 16);
+                CBORObject request = CBORObject.NewMap().Add(1, 1).Add(2, 5)
+                    .Add(3, CBORObject.NewMap().Add(1, 2).Add(3, -25).Add(-1, 1).Add(-2, q.AffineXCoord.GetEncoded()).Add(-3, q.AffineYCoord.GetEncoded()))
+                    .Add(6, pinHashEnc);
+                byte[] tokenEnc = new ClientPinCommand(_id).Process(request.EncodeToBytes())[2].GetByteString();
+                return aes.CreateDecryptor().TransformFinalBlock(tokenEnc, 0, tokenEnc.Length);
+            }
+        }
+
+        [Fact]
+        public void RightPinGivesATokenWhosePinAuthMakesUVAndWrongPinsBlock()
+        {
+            byte[] token = GetPinToken("1234");
+            byte[] clientDataHash = Sha256(new byte[] { 2 });
+            byte[] pinAuth;
+            using (var hmac = new HMACSHA256(token))
+                pinAuth = hmac.ComputeHash(clientDataHash).Take(16).ToArray();
+            CBORObject answer = new GetAssertionCommand(_id).Process(GetAssertion("example.com", clientDataHash, pinAuth));
+            Assert.True(CtapHidUtils.HasUV(new CtapHid(new byte[4], CtapHidUtils.CTAPHID_CBOR, answer), CtapHidUtils.PacketType.Response));
+            Assert.Equal(CtapStatusCode.CTAP2_ERR_PIN_AUTH_INVALID, Assert.Throws<CTAPException>(() => new GetAssertionCommand(_id).Process(GetAssertion("example.com", clientDataHash, new byte[16]))).StatusCode);
+
+            Assert.Equal(CtapStatusCode.CTAP2_ERR_PIN_INVALID, Assert.Throws<CTAPException>(() => GetPinToken("0000")).StatusCode);
+            Assert.Equal(CtapStatusCode.CTAP2_ERR_PIN_INVALID, Assert.Throws<CTAPException>(() => GetPinToken("0000")).StatusCode);
+            Assert.Equal(CtapStatusCode.CTAP2_ERR_PIN_BLOCKED, Assert.Throws<CTAPException>(() => GetPinToken("0000")).StatusCode);
+            Assert.Equal(CtapStatusCode.CTAP2_ERR_PIN_BLOCKED, Assert.Throws<CTAPException>(() => GetPinToken("1234")).StatusCode);
+            Assert.True(SecurityKey.FindById(_id).SyncRequired);
+            Assert.Equal(0, new ClientPinCommand(_id).Process(CBORObject.NewMap().Add(1, 1).Add(2, 1).EncodeToBytes())[3].AsInt32());
+        }
+
+        [Fact]
+        public void HasOfflineOnlyWhenDisconnectedWithAnUnexpiredCredentialOfThatRP()
+        {
+            var command = new GetAssertionCommand(_id);
+            Assert.True(command.HasOffline(GetAssertion("example.com", new byte[32]), false));
+            Assert.False(command.HasOffline(GetAssertion("example.com", new byte[32]), true));
+            Assert.False(command.HasOffline(GetAssertion("other.com", new byte[32]), false));
+
+            SecurityKey key = SecurityKey.FindById(_id);
+            key.ExpireTime = DateTime.Now.AddMinutes(-1).ToString();
+            key.Save();
+            Assert.False(command.HasOffline(GetAssertion("example.com", new byte[32]), false));
+        }
+    }
+}
