@@ -134,7 +134,7 @@ namespace AccesskeyServer
         {
             var data = new List<byte>(ServerSecurityKey.Sha256(Encoding.UTF8.GetBytes(credential.RpId)));
             data.Add((byte)(attested ? 0x41 : 0x01));
-            data.AddRange(BitConverter.GetBytes(credential.Counter).Reverse());
+            data.AddRange(Enumerable.Reverse(BitConverter.GetBytes(credential.Counter)));
             if (attested)
             {
                 byte[] id = Bytes(credential.Id);
