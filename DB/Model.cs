@@ -2,26 +2,61 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using LiteDB;
 
 namespace DB.Model
 {
+    static class Store
+    {
+        static readonly string s_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "accesskey", "accesskey.db");
+        static readonly object s_lock = new object();
+
+        /// <summary>
+        /// One access at a time: the lock object within this process, a lock on accesskey.db.lock between
+        /// processes (the service and the tools that read its records).
+        /// </summary>
+        public static TResult Use<TResult>(Func<LiteDatabase, TResult> action)
+        {
+            lock (s_lock)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(s_path));
+                using (var lockFile = new FileStream(s_path + ".lock", FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite))
+                {
+                    while (true)
+                    {
+                        try
+                        {
+                            lockFile.Lock(0, 1);
+                            break;
+                        }
+                        catch (IOException)
+                        {
+                            Thread.Sleep(10);
+                        }
+                    }
+                    try
+                    {
+                        using (var db = new LiteDatabase("Filename=" + s_path + ";Connection=direct"))
+                            return action(db);
+                    }
+                    finally
+                    {
+                        lockFile.Unlock(0, 1);
+                    }
+                }
+            }
+        }
+    }
+
     /// <summary>
     /// A record kept in the local database (accesskey.db in the config folder), one collection per type.
     /// </summary>
     public abstract class Model<T> where T : Model<T>
     {
-        static readonly string s_connection = "Filename=" + Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "accesskey", "accesskey.db") + ";Connection=shared";
-        static readonly object s_lock = new object();
-
         static TResult Use<TResult>(Func<ILiteCollection<T>, TResult> action)
         {
-            lock (s_lock)
-            {
-                Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "accesskey"));
-                using (var db = new LiteDatabase(s_connection))
-                    return action(db.GetCollection<T>(typeof(T).Name));
-            }
+            return Store.Use(db => action(db.GetCollection<T>(typeof(T).Name)));
         }
 
         public static T FindById(BsonValue id)

@@ -5,10 +5,7 @@ using System.Text;
 using DB.Model;
 using Fido.Command;
 using Fido.CTAP;
-using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
-using Org.BouncyCastle.Crypto.Agreement;
-using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using PeterO.Cbor;
@@ -18,17 +15,9 @@ namespace Tests
 {
     public class FidoTests : IDisposable
     {
-        static readonly X9ECParameters Curve = ECNamedCurveTable.GetByName("P-256");
         readonly string _id = "fido-" + Guid.NewGuid().ToString("N");
         readonly string _credentialId = Guid.NewGuid().ToString("N");
-        readonly AsymmetricCipherKeyPair _credentialKey = NewKey();
-
-        static AsymmetricCipherKeyPair NewKey()
-        {
-            var generator = new ECKeyPairGenerator();
-            generator.Init(new ECKeyGenerationParameters(new ECDomainParameters(Curve), new SecureRandom()));
-            return generator.GenerateKeyPair();
-        }
+        readonly AsymmetricCipherKeyPair _credentialKey = Stands.NewKey();
 
         static byte[] Sha256(byte[] data) { using (var sha = SHA256.Create()) return sha.ComputeHash(data); }
         static string Hex(byte[] data) { return BitConverter.ToString(data).Replace("-", "").ToLowerInvariant(); }
@@ -98,28 +87,9 @@ namespace Tests
             Assert.False(CtapHidUtils.HasUV(new CtapHid(new byte[4], CtapHidUtils.CTAPHID_CBOR, answer), CtapHidUtils.PacketType.Response));
         }
 
-        /// <summary>The platform side of PIN protocol one: the token for a PIN, or the authenticator's error.</summary>
         byte[] GetPinToken(string pin)
         {
-            CBORObject agreement = new ClientPinCommand(_id).Process(CBORObject.NewMap().Add(1, 1).Add(2, 2).EncodeToBytes())[1];
-            var authenticatorKey = new ECPublicKeyParameters(Curve.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, agreement[-2].GetByteString()), new Org.BouncyCastle.Math.BigInteger(1, agreement[-3].GetByteString())), new ECDomainParameters(Curve));
-            AsymmetricCipherKeyPair platform = NewKey();
-            var ecdh = new ECDHBasicAgreement();
-            ecdh.Init(platform.Private);
-            byte[] shared = Sha256(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, ecdh.CalculateAgreement(authenticatorKey)));
-            var q = ((ECPublicKeyParameters)platform.Public).Q.Normalize();
-            using (var aes = Aes.Create())
-            {
-                aes.Padding = PaddingMode.None;
-                aes.Key = shared;
-                aes.IV = new byte[16];
-                byte[] pinHashEnc = aes.CreateEncryptor().TransformFinalBlock(Sha256(Encoding.UTF8.GetBytes(pin)), 0, 16);
-                CBORObject request = CBORObject.NewMap().Add(1, 1).Add(2, 5)
-                    .Add(3, CBORObject.NewMap().Add(1, 2).Add(3, -25).Add(-1, 1).Add(-2, q.AffineXCoord.GetEncoded()).Add(-3, q.AffineYCoord.GetEncoded()))
-                    .Add(6, pinHashEnc);
-                byte[] tokenEnc = new ClientPinCommand(_id).Process(request.EncodeToBytes())[2].GetByteString();
-                return aes.CreateDecryptor().TransformFinalBlock(tokenEnc, 0, tokenEnc.Length);
-            }
+            return Stands.GetPinToken(request => new ClientPinCommand(_id).Process(request.EncodeToBytes()), pin);
         }
 
         [Fact]

@@ -1,5 +1,15 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Text;
+using Org.BouncyCastle.Asn1.X9;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Agreement;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
+using PeterO.Cbor;
 
 namespace Tests
 {
@@ -13,6 +23,40 @@ namespace Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return port;
+        }
+    
+        public static readonly X9ECParameters Curve = ECNamedCurveTable.GetByName("P-256");
+
+        public static AsymmetricCipherKeyPair NewKey()
+        {
+            var generator = new ECKeyPairGenerator();
+            generator.Init(new ECKeyGenerationParameters(new ECDomainParameters(Curve), new SecureRandom()));
+            return generator.GenerateKeyPair();
+        }
+
+        /// <summary>
+        /// The platform side of PIN protocol one (getKeyAgreement, then getPINToken) over the given
+        /// ClientPin call: the PIN token, or the authenticator's CTAPException.
+        /// </summary>
+        public static byte[] GetPinToken(Func<CBORObject, CBORObject> clientPin, string pin)
+        {
+            CBORObject agreement = clientPin(CBORObject.NewMap().Add(1, 1).Add(2, 2))[1];
+            var authenticatorKey = new ECPublicKeyParameters(Curve.Curve.CreatePoint(new Org.BouncyCastle.Math.BigInteger(1, agreement[-2].GetByteString()), new Org.BouncyCastle.Math.BigInteger(1, agreement[-3].GetByteString())), new ECDomainParameters(Curve));
+            AsymmetricCipherKeyPair platform = NewKey();
+            var ecdh = new ECDHBasicAgreement();
+            ecdh.Init(platform.Private);
+            var q = ((ECPublicKeyParameters)platform.Public).Q.Normalize();
+            using (var sha = SHA256.Create())
+            using (var aes = Aes.Create())
+            {
+                aes.Padding = PaddingMode.None;
+                aes.Key = sha.ComputeHash(Org.BouncyCastle.Utilities.BigIntegers.AsUnsignedByteArray(32, ecdh.CalculateAgreement(authenticatorKey)));
+                aes.IV = new byte[16];
+                byte[] tokenEnc = clientPin(CBORObject.NewMap().Add(1, 1).Add(2, 5)
+                    .Add(3, CBORObject.NewMap().Add(1, 2).Add(3, -25).Add(-1, 1).Add(-2, q.AffineXCoord.GetEncoded()).Add(-3, q.AffineYCoord.GetEncoded()))
+                    .Add(6, aes.CreateEncryptor().TransformFinalBlock(sha.ComputeHash(Encoding.UTF8.GetBytes(pin)), 0, 16)))[2].GetByteString();
+                return aes.CreateDecryptor().TransformFinalBlock(tokenEnc, 0, tokenEnc.Length);
+            }
         }
     }
 }

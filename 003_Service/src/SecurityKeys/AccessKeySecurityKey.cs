@@ -149,7 +149,11 @@ namespace Service.SecurityKeys
                     UpdateGetInfo(response.GetInfo, true);
                 }
             }
-            System.Threading.Tasks.Task.Run(() => CheckOfflineAccess(response, _securityKeyId));
+            string securityKeyId = _securityKeyId;
+            System.Threading.Tasks.Task.Run(() => CheckOfflineAccess(response, securityKeyId));
+            // The server answers again: what changed offline goes to it.
+            SyncCredentials();
+            SyncOfflineLogs();
         }
 
 
@@ -188,7 +192,7 @@ namespace Service.SecurityKeys
                         {
                             if (offlineCredential.CredentialId != null)
                             {
-                                StoreEncryptedCredential(offlineCredential);
+                                StoreEncryptedCredential(offlineCredential, securityKeyId);
                             }
                         }
                         else
@@ -200,7 +204,7 @@ namespace Service.SecurityKeys
                                 {
                                     dbSecurityKey = SecurityKey.FindById(securityKeyId);
                                 }
-                                StoreNonEncryptedCredential(offlineCredential, dbSecurityKey, credential, offlineLogDeviceId);
+                                StoreNonEncryptedCredential(offlineCredential, dbSecurityKey, credential, offlineLogDeviceId, securityKeyId);
                             }
                         }
                     }
@@ -212,7 +216,7 @@ namespace Service.SecurityKeys
             }
         }
 
-        private void StoreEncryptedCredential(OfflineCredential offlineCredential)
+        private void StoreEncryptedCredential(OfflineCredential offlineCredential, string securityKeyId)
         {
             var credential = new Credential();
             var rp = new RP();
@@ -247,7 +251,7 @@ namespace Service.SecurityKeys
             credential.RPId = offlineCredential.RPId;
             credential.Token = offlineCredential.Token;
 
-            securityKey.Id = _securityKeyId;
+            securityKey.Id = securityKeyId;
             securityKey.DeviceId = offlineCredential.DeviceId;
             securityKey.CredentialId = offlineCredential.CredentialId;
             securityKey.Retries = offlineCredential.Retries.ToString();
@@ -263,7 +267,7 @@ namespace Service.SecurityKeys
             credential.Save();
         }
 
-        private void StoreNonEncryptedCredential(OfflineCredential offlineCredential, SecurityKey securityKey, Credential credential, string deviceId)
+        private void StoreNonEncryptedCredential(OfflineCredential offlineCredential, SecurityKey securityKey, Credential credential, string deviceId, string securityKeyId)
         {
             credential.SignCount = offlineCredential.CryptoCounter.ToString();
 
@@ -271,7 +275,7 @@ namespace Service.SecurityKeys
             {
                 securityKey = new SecurityKey();
 
-                securityKey.Id = _securityKeyId;
+                securityKey.Id = securityKeyId;
                 securityKey.DeviceId = deviceId;
                 securityKey.CredentialId = credential.Id;
             }
@@ -677,6 +681,7 @@ namespace Service.SecurityKeys
         protected void ClearCachedSecurityKeyId()
         {
             _securityKeyId = null;
+            RouteMode = AccesskeyRouteMode.None;
             Logger.Log.Info("Cached SecurityKey ID cleared");
             SecurityKeyIdCachingTimerStop();
         }

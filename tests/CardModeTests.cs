@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading;
+using DB.Model;
+using Fido.CTAP;
+using GrpcClients;
+using PeterO.Cbor;
+using Xunit;
+using Config = Service.Configuration.Config;
+
+namespace Tests
+{
+    /// <summary>The card-mode security key as a host sees it, with the reader, HID and server stand-ins.</summary>
+    public class CardModeTests : IDisposable
+    {
+        readonly string _card = "CARD" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+        ServiceHost _service;
+
+        public CardModeTests()
+        {
+            Environment.SetEnvironmentVariable("TAG_READER_CARD", _card);
+            Environment.SetEnvironmentVariable("ACCESSKEY_SERVER_PINS", _card + "=1234");
+        }
+
+        public void Dispose()
+        {
+            _service?.Dispose();
+            Environment.SetEnvironmentVariable("TAG_READER_CARD", null);
+            Environment.SetEnvironmentVariable("ACCESSKEY_SERVER_PINS", null);
+        }
+
+        static CBORObject MakeCredential()
+        {
+            return CBORObject.NewMap().Add(1, new byte[32]).Add(2, CBORObject.NewMap().Add("id", "example.com").Add("name", "Example"))
+                .Add(3, CBORObject.NewMap().Add("id", new byte[] { 7 }).Add("name", "ann").Add("displayName", "Ann"))
+                .Add(4, CBORObject.NewArray().Add(CBORObject.NewMap().Add("alg", -7).Add("type", "public-key")));
+        }
+
+        static CBORObject GetAssertion(byte[] pinAuth = null)
+        {
+            CBORObject request = CBORObject.NewMap().Add(1, "example.com").Add(2, new byte[32]);
+            if (pinAuth != null)
+                request.Add(6, pinAuth).Add(7, 1);
+            return request;
+        }
+
+        static T WaitFor<T>(Func<T> value) where T : class
+        {
+            for (int i = 0; i < 100; i++, Thread.Sleep(100))
+                if (value() != null)
+                    return value();
+            throw new TimeoutException();
+        }
+
+        /// <summary>Registers a credential for the card online and waits until its offline copy is stored.</summary>
+        Credential Register(ServiceHost.Host host)
+        {
+            var keepAlives = new List<byte>();
+            CtapHid made = host.Cbor(0x01, MakeCredential(), keepAlives);
+            Assert.Equal(0, made.Data[0]);
+            Assert.NotEmpty(keepAlives);
+            SecurityKey key = WaitFor(() => SecurityKey.FindById(_card));
+            return WaitFor(() => Credential.FindById(key.CredentialId));
+        }
+
+        [Fact]
+        public void OnlineRoundTripCachesTheCardAndTheOfflineCredentialThenTheCardExpires()
+        {
+            _service = new ServiceHost("AccessKey", "Card");
+            using (var host = _service.Connect())
+            {
+                host.Init(new byte[8]);
+                Credential credential = Register(host);
+                Assert.Equal(64, credential.PrivateKey.Length);
+                Assert.Equal(_service.Server.Authenticator.Credentials[credential.Id].Key.D, new Org.BouncyCastle.Math.BigInteger(credential.PrivateKey, 16));
+
+                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                WaitFor(() => Credential.FindById(credential.Id).SignCount == "1" ? "" : null);
+
+                Environment.SetEnvironmentVariable("TAG_READER_CARD", null);
+                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+
+                Thread.Sleep(10500);
+                var keepAlives = new List<byte>();
+                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, host.Cbor(0x02, GetAssertion(), keepAlives).Data[0]);
+                Assert.True(keepAlives.Count > 100);
+            }
+        }
+
+        static byte[] PinToken(ServiceHost.Host host, string pin)
+        {
+            return Stands.GetPinToken(request =>
+            {
+                CtapHid answer = host.Cbor(0x06, request);
+                Assert.Equal(0, answer.Data[0]);
+                return CBORObject.DecodeFromBytes(answer.CborData);
+            }, pin);
+        }
+
+        [Fact]
+        public void OfflineLoginFromTheStoredCredentialIsLoggedAndSyncsWhenTheServerAnswers()
+        {
+            _service = new ServiceHost("AccessKey", "Card");
+            foreach (OfflineLog stale in OfflineLog.FindAll())
+                OfflineLog.Delete(stale.ID);
+            using (var host = _service.Connect())
+            {
+                host.Init(new byte[8]);
+                Register(host);
+                Thread.Sleep(1000);
+                Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "offline").Success);
+
+                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                byte[] token = PinToken(host, "1234");
+                byte[] pinAuth;
+                using (var hmac = new HMACSHA256(token))
+                    pinAuth = hmac.ComputeHash(new byte[32]).Take(16).ToArray();
+                CtapHid login = host.Cbor(0x02, GetAssertion(pinAuth));
+                Assert.True(CtapHidUtils.HasUV(login, CtapHidUtils.PacketType.Response));
+                Assert.Single(OfflineLog.FindAll());
+                Assert.Empty(_service.Server.OfflineLogs);
+
+                Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "auto").Success);
+                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                WaitFor(() => OfflineLog.FindAll().Count == 0 ? "" : null);
+                Assert.Contains(_card, string.Concat(_service.Server.OfflineLogs));
+                WaitFor(() => SecurityKey.FindById(_card).SyncRequired ? null : "");
+            }
+        }
+
+        [Fact]
+        public void PinPolicyRefusesAPinCardWhenProhibitedAndAPinlessCardWhenRequired()
+        {
+            _service = new ServiceHost("AccessKey", "Card", config => config.PinPolicy = Config.PinPolicyType.PinProhibited);
+            using (var host = _service.Connect())
+            {
+                host.Init(new byte[8]);
+                Register(host);
+                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, GetAssertion()).Data[0]);
+            }
+            _service.Dispose();
+
+            Environment.SetEnvironmentVariable("ACCESSKEY_SERVER_PINS", null);
+            _service = new ServiceHost("AccessKey", "Card", config => config.PinPolicy = Config.PinPolicyType.PinRequired);
+            using (var host = _service.Connect())
+            {
+                host.Init(new byte[8]);
+                Register(host);
+                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, GetAssertion()).Data[0]);
+            }
+        }
+    }
+}
