@@ -29,7 +29,8 @@ namespace Tests
             string driverState = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "daldabex-hid");
             if (Directory.Exists(driverState))
                 Directory.Delete(driverState, true);
-            AccesskeyServer.Registration.Register(Server.AccessKeyAddress);
+            AccesskeyServer.Registration.Register(Server.AccessKeyAddress, name == "SmartPhone");
+            GrpcPort = name == "SmartPhone" ? 8338 : ServiceManagerGrpcApi.Port;
             if (configure != null)
             {
                 Config config = Config.Load();
@@ -53,7 +54,7 @@ namespace Tests
             {
                 try
                 {
-                    ServiceManagerGrpcApi.GetConfig();
+                    Call(c => c.GetConfig(new ServiceManagerGRPC.EmptyRequest(), deadline: DateTime.UtcNow.AddSeconds(2)));
                     break;
                 }
                 catch (Exception) when (i < 60)
@@ -61,6 +62,16 @@ namespace Tests
                     Thread.Sleep(500);
                 }
             }
+        }
+
+        public int GrpcPort { get; }
+
+        /// <summary>A call to the service's ServiceManager over gRPC.</summary>
+        public T Call<T>(Func<ServiceManagerGRPC.ServiceManager.ServiceManagerClient, T> call)
+        {
+            var channel = new Grpc.Core.Channel("127.0.0.1", GrpcPort, Grpc.Core.ChannelCredentials.Insecure);
+            try { return call(new ServiceManagerGRPC.ServiceManager.ServiceManagerClient(channel)); }
+            finally { channel.ShutdownAsync().Wait(); }
         }
 
         public void Dispose()

@@ -22,13 +22,6 @@ namespace Tests
 
         public ServiceTests(CardServiceFixture fixture) { _service = fixture.Service; }
 
-        static T Call<T>(Func<ServiceManager.ServiceManagerClient, T> call)
-        {
-            var channel = new global::Grpc.Core.Channel("127.0.0.1", ServiceManagerGrpcApi.Port, global::Grpc.Core.ChannelCredentials.Insecure);
-            try { return call(new ServiceManager.ServiceManagerClient(channel)); }
-            finally { channel.ShutdownAsync().Wait(); }
-        }
-
         [Fact]
         public void GrpcManagesDriverPairingObrSkipSslAndDevMode()
         {
@@ -41,14 +34,14 @@ namespace Tests
             Assert.True(ServiceManagerGrpcApi.EnableDriver().success);
             Assert.True(ServiceManagerGrpcApi.GetConfig().IsDriverEnabled);
 
-            Assert.True(Call(c => c.UpdateDeviceInfo(new Device { DeviceID = "phone-1", Model = "P", Name = "Phone" })).Success);
+            Assert.True(_service.Call(c => c.UpdateDeviceInfo(new Device { DeviceID = "phone-1", Model = "P", Name = "Phone" })).Success);
             Assert.Equal("phone-1", ServiceManagerGrpcApi.GetConfig().PairedDevice.DeviceID);
-            Assert.True(Call(c => c.UpdateDeviceInfo(new Device { DeviceID = "null" })).Success);
+            Assert.True(_service.Call(c => c.UpdateDeviceInfo(new Device { DeviceID = "null" })).Success);
             Assert.Null(ServiceManagerGrpcApi.GetConfig().PairedDevice);
 
-            Assert.True(Call(c => c.EnableOBR(new EnableOBRRequest { AccessToken = "obr-token", Username = "ann" })).Success);
+            Assert.True(_service.Call(c => c.EnableOBR(new EnableOBRRequest { AccessToken = "obr-token", Username = "ann" })).Success);
             Assert.Equal("obr-token", ServiceManagerGrpcApi.GetConfig().OBR.OBRToken);
-            Assert.True(Call(c => c.DisableOBR(new EmptyRequest())).Success);
+            Assert.True(_service.Call(c => c.DisableOBR(new EmptyRequest())).Success);
             Assert.Null(ServiceManagerGrpcApi.GetConfig().OBR);
 
             bool skipSsl = Config.Load().SkipSSL;

@@ -1,4 +1,5 @@
-// Stand-in for the vendor's cloud (access-key REST API under /apis/access-key-cli/v1 and /v2).
+// Stand-in for the vendor's cloud (access-key REST API under /apis/access-key-cli/v1 and /v2, the
+// smartphone API's "apps" and its relay socket at .../v1/socket, see Relay.cs).
 // It keeps apps, tokens, credentials and enrollments in memory, acts as the online authenticator
 // for the security-key IDs it is sent, hands out offline credentials encrypted for the app that
 // asks, and checks the Authorization token on every call but "apps".
@@ -7,6 +8,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using WebSocketSharp.Server;
+using HttpListenerRequest = WebSocketSharp.Net.HttpListenerRequest;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -28,13 +31,15 @@ namespace AccesskeyServer
     public partial class AccesskeyServer : IDisposable
     {
         public const string AccessKeyPath = "/apis/access-key-cli/";
-        readonly HttpListener _listener = new HttpListener();
+        readonly HttpServer _http;
         readonly AsymmetricCipherKeyPair _serverKey;
         readonly object _lock = new object();
         public readonly Dictionary<string, App> Apps = new Dictionary<string, App>();
         public readonly Authenticator Authenticator = new Authenticator();
         public readonly List<string> OfflineLogs = new List<string>();
         public readonly Dictionary<string, string> Enrollments = new Dictionary<string, string>();
+        /// <summary>What the service sent over the relay socket, in order.</summary>
+        public readonly List<JObject> RelayedRequests = new List<JObject>();
 
         public AccesskeyServer(int port)
         {
@@ -42,51 +47,55 @@ namespace AccesskeyServer
             var generator = new ECKeyPairGenerator();
             generator.Init(new ECKeyGenerationParameters(ECNamedCurveTable.GetOid("P-256"), new SecureRandom()));
             _serverKey = generator.GenerateKeyPair();
-            _listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
-            _listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            _http = new HttpServer(IPAddress.Loopback, port);
+            _http.OnGet += (sender, e) => Handle(e);
+            _http.OnPost += (sender, e) => Handle(e);
+            _http.OnPut += (sender, e) => Handle(e);
+            _http.AddWebSocketService(AccessKeyPath + "v1/socket", () => new Relay(this));
+            _http.Start();
         }
 
         public int Port { get; }
         public string AccessKeyAddress { get { return string.Format("http://127.0.0.1:{0}{1}v1", Port, AccessKeyPath); } }
 
-        public void Dispose() { _listener.Close(); }
+        public void Dispose() { _http.Stop(); }
 
-        void Serve()
+        public App FindApp(string token)
         {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = _listener.GetContext(); }
-                catch (Exception) { return; }
-                ThreadPool.QueueUserWorkItem(_ => Handle(context));
-            }
+            lock (_lock)
+                return Apps.Values.FirstOrDefault(a => a.Token == token);
         }
 
-        void Handle(HttpListenerContext context)
+        /// <summary>Runs an action on the server's state, one at a time.</summary>
+        public T Locked<T>(Func<T> action)
+        {
+            lock (_lock)
+                return action();
+        }
+
+        void Handle(HttpRequestEventArgs e)
         {
             int status = 200;
             JToken answer;
             try
             {
                 string body;
-                using (var reader = new StreamReader(context.Request.InputStream))
+                using (var reader = new StreamReader(e.Request.InputStream))
                     body = reader.ReadToEnd();
-                string path = context.Request.Url.AbsolutePath;
                 lock (_lock)
-                    answer = Route(context.Request, path, body, ref status);
+                    answer = Route(e.Request, e.Request.Url.AbsolutePath, body, ref status);
             }
-            catch (Exception e)
+            catch (Exception error)
             {
                 status = 400;
-                answer = new JObject { ["error"] = e.Message };
+                answer = new JObject { ["error"] = error.Message };
             }
             byte[] bytes = Encoding.UTF8.GetBytes((answer ?? new JObject()).ToString());
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            context.Response.ContentLength64 = bytes.Length;
-            context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-            context.Response.Close();
+            e.Response.StatusCode = status;
+            e.Response.ContentType = "application/json";
+            e.Response.ContentLength64 = bytes.Length;
+            e.Response.OutputStream.Write(bytes, 0, bytes.Length);
+            e.Response.Close();
         }
 
         JToken Route(HttpListenerRequest request, string path, string body, ref int status)
@@ -104,7 +113,8 @@ namespace AccesskeyServer
                 }
                 return AccessKey(app, request, route, body, ref status);
             }
-            return Other(request, path, body, ref status);
+            status = 404;
+            return null;
         }
 
         JToken CreateApp(string body)
@@ -155,8 +165,8 @@ namespace AccesskeyServer
                     var devices = new JArray();
                     foreach (JToken id in JObject.Parse(body)["securityKeyDevices"])
                     {
-                        ServerSecurityKey key = Authenticator.SecurityKey((string)id);
-                        ServerCredential credential = Authenticator.Credentials.Values.FirstOrDefault(c => c.SecurityKeyId == key.Id);
+                        Authenticator.SecurityKeys.TryGetValue((string)id, out ServerSecurityKey key);
+                        ServerCredential credential = Authenticator.Credentials.Values.FirstOrDefault(c => c.SecurityKeyId == key?.Id);
                         if (credential != null)
                             devices.Add(new JObject { ["deviceId"] = key.Id, ["credentialId"] = credential.Id, ["pin"] = key.PinHash, ["retries"] = key.Retries, ["maxAttempts"] = key.MaxAttempts, ["expireTime"] = ExpireTime, ["pinStatus"] = key.PinStatus });
                     }
@@ -234,10 +244,5 @@ namespace AccesskeyServer
             }
         }
 
-        JToken Other(HttpListenerRequest request, string path, string body, ref int status)
-        {
-            status = 404;
-            return null;
-        }
     }
 }

@@ -10,13 +10,23 @@ namespace AccesskeyServer
 {
     public static class Registration
     {
-        public static void Register(string accessKeyAddress)
+        /// <summary>As the AccessKey service registers, or, for the SmartPhone service, with the smartphone API.</summary>
+        public static void Register(string accessKeyAddress, bool smartPhone = false)
         {
             Config config = Config.Load();
-            InitResponse response = new AccessKeyApi(accessKeyAddress).InitRequest(Service.Utilities.Utils.GetApplicationVersion(), new ECDsaCrypto("com.daldabex.ecdh.default").PublicKey);
-            config.AppID = response.AppID;
-            config.Token = response.Token;
-            config.ServerPublicKey = response.PublicKey;
+            if (smartPhone)
+            {
+                ServerApi.SmartPhone.InitResponse phoneResponse = new ServerApi.SmartPhone.SmartPhoneApi(accessKeyAddress, "", false, null).InitRequest(Service.Utilities.Utils.GetApplicationVersion());
+                config.AppID = phoneResponse.AppID;
+                config.Token = phoneResponse.Token;
+            }
+            else
+            {
+                InitResponse response = new AccessKeyApi(accessKeyAddress).InitRequest(Service.Utilities.Utils.GetApplicationVersion(), new ECDsaCrypto("com.daldabex.ecdh.default").PublicKey);
+                config.AppID = response.AppID;
+                config.Token = response.Token;
+                config.ServerPublicKey = response.PublicKey;
+            }
             config.Dev = new Config.Development { ServerAddress = accessKeyAddress, Offline = "auto" };
             config.Save();
         }

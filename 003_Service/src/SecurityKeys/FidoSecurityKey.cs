@@ -144,15 +144,17 @@ namespace Service.SecurityKeys
                 else {
                     Logger.Log.Info("Timed out processing request, canceled sending keepalive.");
 
-                    Router.ResponseReady(this, MakeCborResponse(CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, ChannelId), TaskID);
                     KeepAliveTimer.Stop();
                     KeepAliveSendingFinalized = true;
+                    Router.ResponseReady(this, MakeCborResponse(CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, ChannelId), TaskID);
                 }
             }
             else {
-                Router.ResponseReady(this, response, TaskID);
+                // Stopped before the answer goes out: the host may send its next request at once,
+                // and that request's keep-alives must not be stopped here.
                 KeepAliveTimer.Stop();
                 KeepAliveSendingFinalized = true;
+                Router.ResponseReady(this, response, TaskID);
             }
         }
 

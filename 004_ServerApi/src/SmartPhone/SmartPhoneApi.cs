@@ -42,13 +42,13 @@ namespace ServerApi.SmartPhone
                 Proxy = Utilities.Utils.GetProxy(_proxyConfig)
             };
             var request = new RestRequest("apps", Method.Post);
-            request.AddJsonBody(new JObject
+            request.AddStringBody(new JObject
             {
                 ["uniqueId"] = Utilities.Utils.MakeUUID(),
                 ["appversion"] = appVersion,
                 ["PCName"] = Environment.MachineName,
                 ["userName"] = Utilities.Utils.GetUserName()
-            }.ToString());
+            }.ToString(), DataFormat.Json);
             RestResponse response = new RestClient(options).Post(request);
             JObject content = JObject.Parse(response.Content);
             return new InitResponse { AppID = (string)content["appId"], Token = (string)content["token"] };
