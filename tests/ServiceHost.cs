@@ -17,14 +17,13 @@ namespace Tests
     /// </summary>
     public class ServiceHost : IDisposable
     {
-        static readonly Lazy<Grpc.Core.Server> s_reader = new Lazy<Grpc.Core.Server>(TagReaderService.TagReaderService.Serve);
+        readonly Grpc.Core.Server _reader = TagReaderService.TagReaderService.Serve();
         public readonly AccesskeyServer.AccesskeyServer Server = new AccesskeyServer.AccesskeyServer(Stands.FreePort());
         readonly Process _service;
         readonly int _hidPort = Stands.FreePort();
 
         public ServiceHost(string name, string mode, Action<Config> configure = null)
         {
-            s_reader.Value.ToString();
             File.Delete(Config.GetConfigFileLocation());
             string driverState = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "daldabex-hid");
             if (Directory.Exists(driverState))
@@ -80,6 +79,7 @@ namespace Tests
                 _service.Kill();
             _service.WaitForExit();
             Server.Dispose();
+            _reader.ShutdownAsync().Wait();
         }
 
         public Host Connect() { return new Host(_hidPort); }

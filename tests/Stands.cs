@@ -15,6 +15,18 @@ namespace Tests
 {
     static class Stands
     {
+        /// <summary>The checkout's root folder.</summary>
+        public static string Root
+        {
+            get
+            {
+                var dir = new System.IO.DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!System.IO.File.Exists(System.IO.Path.Combine(dir.FullName, "Security.sln")))
+                    dir = dir.Parent;
+                return dir.FullName;
+            }
+        }
+
         /// <summary>A loopback port that is free now, for a stand-in to listen on.</summary>
         public static int FreePort()
         {

@@ -169,4 +169,90 @@ namespace Accesskey.Commands
 
     }
     #endregion
+
+    #region Service commands
+
+    /// <summary>
+    /// Command options for showing the state of the Accesskey services and the driver.
+    /// </summary>
+    [Verb("status", HelpText = "Showing the status of the Accesskey service, the driver and, in card mode, the Accesskey-reader service.")]
+    class StatusCommandOptions
+    {
+
+    }
+
+    /// <summary>
+    /// Command options for starting the card mode services. With no option the Accesskey service is started.
+    /// </summary>
+    [Verb("start", HelpText = "Starting the Accesskey service.")]
+    class CardModeStartCommandOptions
+    {
+        [Option('r', "reader", HelpText = "Starting the Accesskey-reader service only.")]
+        public bool AccessKeyServiceStart { get; set; }
+
+        [Option('d', "driver", HelpText = "Enabling the Accesskey driver only.")]
+        public bool DriverStart { get; set; }
+    }
+
+    /// <summary>
+    /// Command options for stopping the card mode services. With no option the Accesskey service is stopped.
+    /// </summary>
+    [Verb("stop", HelpText = "Stopping the Accesskey service.")]
+    class CardModeStopCommandOptions
+    {
+        [Option('r', "reader", HelpText = "Stopping the Accesskey-reader service only.")]
+        public bool AccessKeyServiceStop { get; set; }
+
+        [Option('d', "driver", HelpText = "Disabling the Accesskey driver only.")]
+        public bool DriverStop { get; set; }
+    }
+
+    /// <summary>
+    /// Command options for restarting the card mode services. With no option the Accesskey service is restarted.
+    /// </summary>
+    [Verb("restart", HelpText = "Restarting the Accesskey service.")]
+    class CardModeRestartCommandOptions
+    {
+        [Option('r', "reader", HelpText = "Restarting the Accesskey-reader service only.")]
+        public bool TagServiceRestart { get; set; }
+    }
+
+    /// <summary>
+    /// Command options for starting the fingerprint mode service. With no option the Accesskey service is started.
+    /// </summary>
+    [Verb("start", HelpText = "Starting the Accesskey service.")]
+    class FingerprintModeStartCommandOptions
+    {
+        [Option('d', "driver", HelpText = "Enabling the Accesskey driver only.")]
+        public bool DriverStart { get; set; }
+    }
+
+    /// <summary>
+    /// Command options for stopping the fingerprint mode service. With no option the Accesskey service is stopped.
+    /// </summary>
+    [Verb("stop", HelpText = "Stopping the Accesskey service.")]
+    class FingerprintModeStopCommandOptions
+    {
+        [Option('d', "driver", HelpText = "Disabling the Accesskey driver only.")]
+        public bool DriverStop { get; set; }
+    }
+
+    /// <summary>
+    /// Command options for restarting the fingerprint mode service.
+    /// </summary>
+    [Verb("restart", HelpText = "Restarting the Accesskey service.")]
+    class FingerprintModeRestartCommandOptions
+    {
+
+    }
+
+    /// <summary>
+    /// Command options for skipping the SSL errors of the server connection.
+    /// </summary>
+    [Verb("skip-ssl", HelpText = "Toggling whether the SSL certificate errors of the server connection are skipped.")]
+    class SkipSSLCommandOptions
+    {
+
+    }
+    #endregion
 }

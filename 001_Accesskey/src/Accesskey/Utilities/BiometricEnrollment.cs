@@ -44,9 +44,9 @@ namespace Accesskey.Utilities
             _thirdParty = thirdParty;
             _accesskeyConfig = Config.Load();
             if(_accesskeyConfig.Dev == null)
-                _api = new AccessKeyApi("https://accesskey-server.example/apis/access-key-cli/v1", _accesskeyConfig.Token, Utils.GetProxy(), _accesskeyConfig.SkipSSL);
+                _api = new AccessKeyApi("https://accesskey-server.example/apis/access-key-cli/v1", _accesskeyConfig.Token, Service.Utilities.Utils.GetProxy(), _accesskeyConfig.SkipSSL);
             else
-                _api = new AccessKeyApi(_accesskeyConfig.Dev.ServerAddress, _accesskeyConfig.Token, Utils.GetProxy(), _accesskeyConfig.SkipSSL);
+                _api = new AccessKeyApi(_accesskeyConfig.Dev.ServerAddress, _accesskeyConfig.Token, Service.Utilities.Utils.GetProxy(), _accesskeyConfig.SkipSSL);
             // Only Suprema is prepared here; the ZenlaNia service is created later, inside
             // ZenlaNiaEnroll.
             if (thirdParty == BiometricThirdParty.Suprema)

@@ -1,3 +1,4 @@
+using Accesskey.Commands;
 using CommandLine;
 using GrpcClients;
 using Suprema.Utilities;
@@ -39,7 +40,7 @@ namespace Accesskey.Utilities
             Config config = Config.Load();
             if (config.SupremaConfiguration == null)
             {
-                if (config.Mode == Config.AccesskeyMode.FingerprintMatchonchip)
+                if (config.Mode == Config.AccesskeyMode.Suprema)
                 {
                     Console.WriteLine("No Suprema configuration found. Saving the default values...");
                     try
@@ -164,7 +165,7 @@ namespace Accesskey.Utilities
             if (config.ZenlaNiaConfiguration == null)
             {
                 config.ZenlaNiaConfiguration = new Config.ZenlaNiaConfig();
-                if (config.Mode == Config.AccesskeyMode.FingerprintZenlania)
+                if (config.Mode == Config.AccesskeyMode.ZenlaNia)
                 {
                     Console.WriteLine("No ZenlaNia configuration found. Saving the default values...");
                     try
@@ -367,10 +368,10 @@ namespace Accesskey.Utilities
                     switch (pinPolicy.Policy)
                     {
                         case "pin_required":
-                            config.PinPolicy = Config.PinPolicyType.PIN_REQUIRED;
+                            config.PinPolicy = Config.PinPolicyType.PinRequired;
                             break;
                         case "pin_prohibited":
-                            config.PinPolicy = Config.PinPolicyType.PIN_PROHIBITED;
+                            config.PinPolicy = Config.PinPolicyType.PinProhibited;
                             break;
                         default:
                             Console.WriteLine("Invalid PIN policy!");
@@ -424,7 +425,7 @@ namespace Accesskey.Utilities
             {
                 Console.WriteLine("Proxy configurations:\n{");
 
-                if (config.Proxy.Source == Config.ProxySource.SYSTEM_WIDE)
+                if (config.Proxy.Source == Config.ProxySource.System)
                 {
                     Console.WriteLine("\tProxy source: System default proxy settings (SYSTEM WIDE CONFIGURED PROXY SETTINGS ONLY)");
                 }
@@ -460,7 +461,7 @@ namespace Accesskey.Utilities
                 {
                     Config.ProxyConfig cofig = new Config.ProxyConfig()
                     {
-                        Source = Config.ProxySource.SYSTEM_WIDE,
+                        Source = Config.ProxySource.System,
                         Host = null,
                         Port = null,
                         Username = null,
@@ -817,7 +818,7 @@ namespace Accesskey.Utilities
                                .WithParsed<SkipSSLCommandOptions>(options => RunSkipSSLCommandOptions(options))
                                .WithNotParsed(errs => HandleParseError(cardparserResult));
                         return;
-                    case Config.AccesskeyMode.FingerprintMatchonchip:
+                    case Config.AccesskeyMode.Suprema:
                         ParserResult<object> supremaParserResult = parser.ParseArguments<
                                                                StatusCommandOptions,
                                                                FingerprintModeStartCommandOptions,
@@ -842,7 +843,7 @@ namespace Accesskey.Utilities
                                .WithParsed<Commands.GetSupremaConfigCommandOptions>(options => RunGetSupremaConfigCommandOptions(options))
                                .WithNotParsed(errs => HandleParseError(supremaParserResult));
                         return;
-                    case Config.AccesskeyMode.FingerprintZenlania:
+                    case Config.AccesskeyMode.ZenlaNia:
                         ParserResult<object> zenlaniaParserResult = parser.ParseArguments<
                                                                StatusCommandOptions,
                                                                FingerprintModeStartCommandOptions,

@@ -472,7 +472,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
             string[] allTemplatesString = new string[_finalEnrollmentFingerprintTemplateCollection.Count];
             for (int i = 0; i < _finalEnrollmentFingerprintTemplateCollection.Count; i++)
             {
-                allTemplatesString[i] = Utils.ConvertByteArrayToHexStringWithSize(_finalEnrollmentFingerprintTemplateCollection[i].Data, _finalEnrollmentFingerprintTemplateCollection[i].Size);
+                allTemplatesString[i] = Service.Utilities.Utils.ByteArrayToHexStringWithSize(_finalEnrollmentFingerprintTemplateCollection[i].Data, _finalEnrollmentFingerprintTemplateCollection[i].Size);
             }
             SupremaBiometricEnrollmentWindow.SupremaFinalEnrollmentData = allTemplatesString;
 

@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using WpfAnimatedGif;
 
-namespace Dorravio.Gui.SupremaBiometricEnrollmentGui.Pages
+namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
 {
 	/// <summary>
 	///     Page that initializes the enrollment session.

@@ -1,0 +1,3 @@
+@echo off
+net stop AccesskeyService
+net start AccesskeyService

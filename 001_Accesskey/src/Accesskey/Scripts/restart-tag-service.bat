@@ -1,0 +1,3 @@
+@echo off
+net stop AccesskeyReaderService
+net start AccesskeyReaderService
