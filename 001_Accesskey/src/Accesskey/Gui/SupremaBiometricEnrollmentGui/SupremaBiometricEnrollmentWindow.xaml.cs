@@ -75,7 +75,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui
 
         private void WindowLoaded(object sender, RoutedEventArgs e)
         {
-            
+            GoToPage("/Gui/SupremaBiometricEnrollmentGui/Pages/InitializingPage.xaml");
         }
     }
 }
