@@ -29,12 +29,9 @@ namespace Tests
 
         public void Dispose() { _server.Dispose(); }
 
-        public static string MakeCredentialFrame(string rpId)
+        static string MakeCredentialFrame(string rpId)
         {
-            byte[] cbor = CBORObject.NewMap()
-                .Add(1, new byte[32]).Add(2, CBORObject.NewMap().Add("id", rpId).Add("name", "Example"))
-                .Add(3, CBORObject.NewMap().Add("id", new byte[] { 7, 7 }).Add("name", "ann").Add("displayName", "Ann"))
-                .Add(4, CBORObject.NewArray().Add(CBORObject.NewMap().Add("alg", -7).Add("type", "public-key"))).EncodeToBytes();
+            byte[] cbor = Stands.MakeCredential(rpId).EncodeToBytes();
             return "83" + (cbor.Length + 1).ToString("x4") + "01" + BitConverter.ToString(cbor).Replace("-", "");
         }
 

@@ -31,21 +31,6 @@ namespace Tests
             Environment.SetEnvironmentVariable("ACCESSKEY_SERVER_PINS", null);
         }
 
-        static CBORObject MakeCredential()
-        {
-            return CBORObject.NewMap().Add(1, new byte[32]).Add(2, CBORObject.NewMap().Add("id", "example.com").Add("name", "Example"))
-                .Add(3, CBORObject.NewMap().Add("id", new byte[] { 7 }).Add("name", "ann").Add("displayName", "Ann"))
-                .Add(4, CBORObject.NewArray().Add(CBORObject.NewMap().Add("alg", -7).Add("type", "public-key")));
-        }
-
-        static CBORObject GetAssertion(byte[] pinAuth = null)
-        {
-            CBORObject request = CBORObject.NewMap().Add(1, "example.com").Add(2, new byte[32]);
-            if (pinAuth != null)
-                request.Add(6, pinAuth).Add(7, 1);
-            return request;
-        }
-
         static T WaitFor<T>(Func<T> value) where T : class
         {
             for (int i = 0; i < 100; i++, Thread.Sleep(100))
@@ -58,7 +43,7 @@ namespace Tests
         Credential Register(ServiceHost.Host host)
         {
             var keepAlives = new List<byte>();
-            CtapHid made = host.Cbor(0x01, MakeCredential(), keepAlives);
+            CtapHid made = host.Cbor(0x01, Stands.MakeCredential(), keepAlives);
             Assert.Equal(0, made.Data[0]);
             Assert.NotEmpty(keepAlives);
             SecurityKey key = WaitFor(() => SecurityKey.FindById(_card));
@@ -76,15 +61,15 @@ namespace Tests
                 Assert.Equal(64, credential.PrivateKey.Length);
                 Assert.Equal(_service.Server.Authenticator.Credentials[credential.Id].Key.D, new Org.BouncyCastle.Math.BigInteger(credential.PrivateKey, 16));
 
-                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
                 WaitFor(() => Credential.FindById(credential.Id).SignCount == "1" ? "" : null);
 
                 Environment.SetEnvironmentVariable("TAG_READER_CARD", null);
-                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
 
                 Thread.Sleep(10500);
                 var keepAlives = new List<byte>();
-                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, host.Cbor(0x02, GetAssertion(), keepAlives).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, host.Cbor(0x02, Stands.GetAssertion(), keepAlives).Data[0]);
                 Assert.True(keepAlives.Count > 100);
             }
         }
@@ -112,18 +97,18 @@ namespace Tests
                 Thread.Sleep(1000);
                 Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "offline").Success);
 
-                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
                 byte[] token = PinToken(host, "1234");
                 byte[] pinAuth;
                 using (var hmac = new HMACSHA256(token))
                     pinAuth = hmac.ComputeHash(new byte[32]).Take(16).ToArray();
-                CtapHid login = host.Cbor(0x02, GetAssertion(pinAuth));
+                CtapHid login = host.Cbor(0x02, Stands.GetAssertion(pinAuth: pinAuth));
                 Assert.True(CtapHidUtils.HasUV(login, CtapHidUtils.PacketType.Response));
                 Assert.Single(OfflineLog.FindAll());
                 Assert.Empty(_service.Server.OfflineLogs);
 
                 Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "auto").Success);
-                Assert.Equal(0, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
                 WaitFor(() => OfflineLog.FindAll().Count == 0 ? "" : null);
                 Assert.Contains(_card, string.Concat(_service.Server.OfflineLogs));
                 WaitFor(() => SecurityKey.FindById(_card).SyncRequired ? null : "");
@@ -138,7 +123,7 @@ namespace Tests
             {
                 host.Init(new byte[8]);
                 Register(host);
-                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
             }
             _service.Dispose();
 
@@ -148,7 +133,7 @@ namespace Tests
             {
                 host.Init(new byte[8]);
                 Register(host);
-                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
             }
         }
     }

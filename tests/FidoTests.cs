@@ -37,10 +37,7 @@ namespace Tests
 
         static byte[] GetAssertion(string rpId, byte[] clientDataHash, byte[] pinAuth = null)
         {
-            CBORObject request = CBORObject.NewMap().Add(1, rpId).Add(2, clientDataHash);
-            if (pinAuth != null)
-                request.Add(6, pinAuth).Add(7, 1);
-            return request.EncodeToBytes();
+            return Stands.GetAssertion(rpId, clientDataHash, pinAuth).EncodeToBytes();
         }
 
         [Fact]

@@ -23,30 +23,18 @@ namespace Tests
             base.Dispose();
         }
 
-        static CBORObject MakeCredential()
-        {
-            return CBORObject.NewMap().Add(1, new byte[32]).Add(2, CBORObject.NewMap().Add("id", "example.com"))
-                .Add(3, CBORObject.NewMap().Add("id", new byte[] { 7 }))
-                .Add(4, CBORObject.NewArray().Add(CBORObject.NewMap().Add("alg", -7).Add("type", "public-key")));
-        }
-
-        static CBORObject GetAssertion(string rpId = "example.com")
-        {
-            return CBORObject.NewMap().Add(1, rpId).Add(2, new byte[32]);
-        }
-
         /// <summary>Registers with the finger on the reader, then a finger that is not known ends the next request unanswered.</summary>
         void RegistersByFingerAndRefusesAnUnknownOne(Action unknownFinger)
         {
             using (var host = _service.Connect())
             {
                 host.Init(new byte[8]);
-                Assert.Equal(0, host.Cbor(0x01, MakeCredential()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x01, Stands.MakeCredential()).Data[0]);
                 Assert.Single(_service.Server.Authenticator.SecurityKeys);
 
                 unknownFinger();
                 var keepAlives = new List<byte>();
-                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, host.Cbor(0x02, GetAssertion(), keepAlives).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, host.Cbor(0x02, Stands.GetAssertion(), keepAlives).Data[0]);
                 Assert.Contains((byte)2, keepAlives);
                 Assert.Single(_service.Server.Authenticator.SecurityKeys);
             }
@@ -93,21 +81,21 @@ namespace Tests
             using (var host = _service.Connect())
             {
                 host.Init(new byte[8]);
-                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, GetAssertion()).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP1_ERR_OTHER, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
 
                 Assert.True(_service.Call(c => c.UpdateDeviceInfo(new ServiceManagerGRPC.Device { DeviceID = "phone-1", Name = "Phone" })).Success);
                 var keepAlives = new List<byte>();
-                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_NO_CREDENTIALS, host.Cbor(0x02, GetAssertion(), keepAlives).Data[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_NO_CREDENTIALS, host.Cbor(0x02, Stands.GetAssertion(), keepAlives).Data[0]);
                 Assert.DoesNotContain((byte)2, keepAlives);
                 Assert.Equal("phone-1", (string)requests.Last()["deviceId"]);
 
-                Assert.Equal(0, host.Cbor(0x01, MakeCredential()).Data[0]);
+                Assert.Equal(0, host.Cbor(0x01, Stands.MakeCredential()).Data[0]);
                 CBORObject info = CBORObject.DecodeFromBytes(host.Cbor(0x04, null).CborData);
                 Assert.Equal(Enumerable.Range(1, 16).Select(i => (byte)i), info[3].GetByteString());
 
                 keepAlives.Clear();
-                host.Send(CtapHidUtils.CTAPHID_CBOR, new byte[] { 0x02 }.Concat(GetAssertion("other.example").EncodeToBytes()).ToArray());
-                Assert.Equal(0, host.Cbor(0x02, GetAssertion(), keepAlives).Data[0]);
+                host.Send(CtapHidUtils.CTAPHID_CBOR, new byte[] { 0x02 }.Concat(Stands.GetAssertion("other.example").EncodeToBytes()).ToArray());
+                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion(), keepAlives).Data[0]);
                 Assert.Contains((byte)2, keepAlives);
 
                 host.Send(CtapHidUtils.CTAPHID_CANCEL, new byte[0]);
@@ -116,7 +104,7 @@ namespace Tests
                 Assert.Contains(requests.ToList(), r => (string)r["message"] == "BE0000" && (string)r["deviceId"] == "phone-1");
 
                 Assert.True(_service.Call(c => c.EnableOBR(new ServiceManagerGRPC.EnableOBRRequest { AccessToken = "obr-1", Username = "ann" })).Success);
-                host.Cbor(0x02, GetAssertion());
+                host.Cbor(0x02, Stands.GetAssertion());
                 Assert.Equal("obr-1", (string)requests.Last()["obrToken"]);
                 Assert.Null((string)requests.Last()["deviceId"]);
             }

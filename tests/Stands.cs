@@ -37,6 +37,23 @@ namespace Tests
             return port;
         }
     
+        /// <summary>An authenticatorMakeCredential body for the RP, with ES256.</summary>
+        public static CBORObject MakeCredential(string rpId = "example.com")
+        {
+            return CBORObject.NewMap().Add(1, new byte[32]).Add(2, CBORObject.NewMap().Add("id", rpId).Add("name", "Example"))
+                .Add(3, CBORObject.NewMap().Add("id", new byte[] { 7 }).Add("name", "ann").Add("displayName", "Ann"))
+                .Add(4, CBORObject.NewArray().Add(CBORObject.NewMap().Add("alg", -7).Add("type", "public-key")));
+        }
+
+        /// <summary>An authenticatorGetAssertion body for the RP, with a pinAuth of PIN protocol one when given.</summary>
+        public static CBORObject GetAssertion(string rpId = "example.com", byte[] clientDataHash = null, byte[] pinAuth = null)
+        {
+            CBORObject request = CBORObject.NewMap().Add(1, rpId).Add(2, clientDataHash ?? new byte[32]);
+            if (pinAuth != null)
+                request.Add(6, pinAuth).Add(7, 1);
+            return request;
+        }
+
         public static readonly X9ECParameters Curve = ECNamedCurveTable.GetByName("P-256");
 
         public static AsymmetricCipherKeyPair NewKey()

@@ -111,7 +111,7 @@ namespace Fido.CTAP
 
         public CtapBle(string hex)
         {
-            byte[] frame = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            byte[] frame = FromHex(hex);
             Command = frame[0];
             Data = frame.Skip(3).ToArray();
         }
@@ -131,6 +131,11 @@ namespace Fido.CTAP
         internal static string Hex(byte[] bytes)
         {
             return BitConverter.ToString(bytes).Replace("-", "");
+        }
+
+        internal static byte[] FromHex(string hex)
+        {
+            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }
     }
 }

@@ -32,8 +32,10 @@ namespace Fido.CTAP
         /// <summary>A ClientPin request with subcommand getRetries (1).</summary>
         public static bool IsGetRetries(CtapHid packet)
         {
+            if (!IsClientPin(packet))
+                return false;
             CBORObject request = Decode(packet, PacketType.Request);
-            return IsClientPin(packet) && request != null && request.ContainsKey(2) && request[2].AsInt32() == 1;
+            return request != null && request.ContainsKey(2) && request[2].AsInt32() == 1;
         }
 
         /// <summary>Status 1 (processing) while verifying, status 2 (user presence needed) otherwise.</summary>

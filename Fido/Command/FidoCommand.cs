@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Security.Cryptography;
 using DB.Model;
 using Fido.CTAP;
@@ -46,12 +45,12 @@ namespace Fido.Command
 
         protected static byte[] FromHex(string hex)
         {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            return CtapBle.FromHex(hex);
         }
 
         protected static string ToHex(byte[] bytes)
         {
-            return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
+            return CtapBle.Hex(bytes).ToLowerInvariant();
         }
 
         protected static byte[] Sha256(byte[] data)

@@ -71,7 +71,7 @@ namespace AccesskeyServer
         {
             used = null;
             ServerSecurityKey key = SecurityKey(securityKeyId);
-            byte[] frame = Enumerable.Range(0, requestFrame.Length / 2).Select(i => Convert.ToByte(requestFrame.Substring(i * 2, 2), 16)).ToArray();
+            byte[] frame = Bytes(requestFrame);
             if (frame.Length < 4 || frame[0] != 0x83)
                 return Frame(InvalidCommand, null);
             byte command = frame[3];
