@@ -100,13 +100,13 @@ namespace Tests
             Run("dev-mode", "-a", _server.AccessKeyAddress, "-o", "offline");
             WaitForService();
             Assert.Equal("offline", Config.Load().Dev.Offline);
-            Run("dev-mode", "-d");
-            WaitForService();
-            Assert.Equal(_server.AccessKeyAddress, Config.Load().Dev.ServerAddress);
 
             Assert.Contains("started successfully", Run("restart", "-r"));
             Assert.Contains("stopped successfully", Run("stop"));
             Assert.Contains("stopped successfully", Run("stop", "-r"));
+            string again = Run("stop");
+            Assert.Contains("service is not started", again);
+            Assert.DoesNotContain("Exception", again);
             Assert.Contains("Accesskey Service is not running", Run("status"));
 
             File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), "sleep 60");

@@ -29,16 +29,30 @@ namespace Accesskey
             switch (Config.Load().Mode)
             {
                 case Config.AccesskeyMode.Suprema:
-                    SupremaBiometricEnrollmentWindow.Arguments = link;
-                    new System.Windows.Application().Run(new SupremaBiometricEnrollmentWindow());
+                    StartSupremaWindow(link);
                     break;
                 case Config.AccesskeyMode.ZenlaNia:
-                    new BiometricEnrollment(link, BiometricEnrollment.BiometricThirdParty.ZenlaNia).Enroll();
+                    try
+                    {
+                        new BiometricEnrollment(link, BiometricEnrollment.BiometricThirdParty.ZenlaNia).Enroll();
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.Log.Error(string.Format("ZenlaNia enrollment ended: {0}", ex.Message));
+                    }
                     break;
                 default:
                     Console.WriteLine("Biometric enrollment needs the Suprema or the ZenlaNia mode.");
                     break;
             }
+        }
+
+        /// <summary>Kept apart so that other modes never load WPF.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        static void StartSupremaWindow(string link)
+        {
+            SupremaBiometricEnrollmentWindow.Arguments = link;
+            new System.Windows.Application().Run(new SupremaBiometricEnrollmentWindow());
         }
     }
 }

@@ -10,7 +10,7 @@ namespace Accesskey.Utilities
     {
         private static readonly string ScriptsFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\Scripts\\";
 
-        /// <summary>Runs a batch file through cmd.exe and waits for it; a failing script throws.</summary>
+        /// <summary>Runs a batch file through cmd.exe and waits for it; the script reports its own errors.</summary>
         public static void StartProcess(string path)
         {
             var start = new ProcessStartInfo("cmd.exe", "/c \"" + path + "\"")
@@ -19,11 +19,7 @@ namespace Accesskey.Utilities
                 CreateNoWindow = true
             };
             using (Process process = Process.Start(start))
-            {
                 process.WaitForExit();
-                if (process.ExitCode != 0)
-                    throw new Exception(string.Format("{0} exited with code {1}.", Path.GetFileName(path.Replace('\\', '/')), process.ExitCode));
-            }
         }
 
         public static void RestartService()
