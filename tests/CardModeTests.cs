@@ -84,8 +84,14 @@ namespace Tests
             }, pin);
         }
 
+        static int Counter(CtapHid assertion)
+        {
+            byte[] authData = CBORObject.DecodeFromBytes(assertion.CborData)[2].GetByteString();
+            return authData[33] << 24 | authData[34] << 16 | authData[35] << 8 | authData[36];
+        }
+
         [Fact]
-        public void OfflineLoginFromTheStoredCredentialIsLoggedAndSyncsWhenTheServerAnswers()
+        public void OfflineLoginFromTheStoredCredentialIsLoggedAndSyncedBeforeTheNextOnlineRequest()
         {
             _service = new ServiceHost("AccessKey", "Card");
             foreach (OfflineLog stale in OfflineLog.FindAll())
@@ -108,10 +114,13 @@ namespace Tests
                 Assert.Empty(_service.Server.OfflineLogs);
 
                 Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "auto").Success);
-                Assert.Equal(0, host.Cbor(0x02, Stands.GetAssertion()).Data[0]);
-                WaitFor(() => OfflineLog.FindAll().Count == 0 ? "" : null);
+                CtapHid online = host.Cbor(0x02, Stands.GetAssertion());
+                Assert.Equal(0, online.Data[0]);
+                Assert.True(Counter(online) > Counter(login));
+                Assert.Empty(OfflineLog.FindAll());
                 Assert.Contains(_card, string.Concat(_service.Server.OfflineLogs));
-                WaitFor(() => SecurityKey.FindById(_card).SyncRequired ? null : "");
+                Thread.Sleep(1000);
+                Assert.False(SecurityKey.FindById(_card).SyncRequired);
             }
         }
 

@@ -110,7 +110,7 @@ namespace Tests
         }
 
         [Fact]
-        public void HasOfflineOnlyWhenDisconnectedWithAnUnexpiredCredentialOfThatRP()
+        public void HasOfflineOnlyWhenDisconnectedWithAnUnexpiredCredentialOfThatRPAndAKnownExpiry()
         {
             var command = new GetAssertionCommand(_id);
             Assert.True(command.HasOffline(GetAssertion("example.com", new byte[32]), false));
@@ -119,6 +119,9 @@ namespace Tests
 
             SecurityKey key = SecurityKey.FindById(_id);
             key.ExpireTime = DateTime.Now.AddMinutes(-1).ToString();
+            key.Save();
+            Assert.False(command.HasOffline(GetAssertion("example.com", new byte[32]), false));
+            key.ExpireTime = null;
             key.Save();
             Assert.False(command.HasOffline(GetAssertion("example.com", new byte[32]), false));
         }

@@ -107,6 +107,13 @@ namespace Tests
                 host.Cbor(0x02, Stands.GetAssertion());
                 Assert.Equal("obr-1", (string)requests.Last()["obrToken"]);
                 Assert.Null((string)requests.Last()["deviceId"]);
+
+                Assert.True(_service.Call(c => c.UpdateDeviceInfo(new ServiceManagerGRPC.Device { DeviceID = "null" })).Success);
+                host.Send(CtapHidUtils.CTAPHID_CBOR, new byte[] { 0x01 }.Concat(Stands.MakeCredential().EncodeToBytes()).ToArray());
+                host.Send(CtapHidUtils.CTAPHID_CANCEL, new byte[0]);
+                Assert.Equal((byte)CtapStatusCode.CTAP2_ERR_KEEPALIVE_CANCEL, host.ReceiveAnswer().Data[0]);
+                Assert.Equal(0, host.Cbor(0x01, Stands.MakeCredential()).Data[0]);
+                Assert.Contains(requests.ToList(), r => (string)r["message"] == "BE0000" && (string)r["obrToken"] == "obr-1");
             }
         }
     }

@@ -107,8 +107,9 @@ namespace Tests
             byte[] Report()
             {
                 byte[] report = new byte[64];
-                for (int read = 0; read < 64;)
-                    read += _client.GetStream().Read(report, read, 64 - read);
+                for (int read = 0, n; read < 64; read += n)
+                    if ((n = _client.GetStream().Read(report, read, 64 - read)) == 0)
+                        throw new EndOfStreamException("The service closed the connection.");
                 return report;
             }
 

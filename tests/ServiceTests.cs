@@ -65,6 +65,7 @@ namespace Tests
                 byte[] nonce = { 1, 2, 3, 4, 5, 6, 7, 8 };
                 CtapHid init = host.Init(nonce);
                 Assert.Equal(nonce, init.Data.Take(8));
+                Assert.Equal(0x0C, init.Data[16]);
 
                 CtapHid info = host.Cbor(0x04, null);
                 Assert.Equal(0, info.Data[0]);

@@ -58,7 +58,7 @@ namespace Tests
         }
 
         [Fact]
-        public void AddUserSucceedsOnceAndAliasSearchListsPersonsSharingTheFinger()
+        public void AddUserSucceedsOnceAndEachAliasSearchListsOnlyPersonsSharingItsFinger()
         {
             var enrollment = new ZenlaNiaApi(Environment.Enrollment);
             Assert.Equal(ZenlaNiaStatusCode.Success, enrollment.AddUser("carol", "", ZenlaNiaApi.AliasOptions.NoAlias, 5000));
@@ -70,6 +70,10 @@ namespace Tests
             ZenlaNiaAliasSearchResponse aliases = enrollment.AliasSearch(5000);
             Assert.Equal(ZenlaNiaStatusCode.Success, aliases.StatusCode);
             Assert.Equal(new[] { "carol", "dave" }, aliases.ZenlaNiaAliasDataList.Select(a => a.ID).OrderBy(id => id));
+
+            PlaceFinger("other");
+            Assert.Equal(ZenlaNiaStatusCode.Success, enrollment.Enroll("erin", 5000));
+            Assert.Equal(new[] { "erin" }, enrollment.AliasSearch(5000).ZenlaNiaAliasDataList.Select(a => a.ID));
         }
 
         [Fact]

@@ -536,6 +536,9 @@ namespace ZenlaNia
             ZenlaNiaAliasSearchResponse response = new ZenlaNiaAliasSearchResponse();
             response.ZenlaNiaAliasDataList = new List<ZenlaNiaAliasSearchData>();
             _aliasSearchComplete = false;
+            personAliasList.Clear();
+            scoreAliasList.Clear();
+            activeAliasList.Clear();
 
             // StartAliasSearch has no branch for proxy type 1, so that type is refused up front.
             if (_zenlaNiaConfig.ProxyType == 1)
@@ -963,9 +966,8 @@ namespace ZenlaNia
                                     for (int i = 0; i < notificationData.Aliases.Count; i++)
                                     {
                                         // The three alias lists are appended in step, so index i
-                                        // refers to the same alias in each. They are never
-                                        // cleared, so results from earlier searches stay at the
-                                        // front.
+                                        // refers to the same alias in each. AliasSearch empties
+                                        // them before each search.
                                         personAliasList.Add(notificationData.Aliases.ElementAt(i).PersonID);
                                         scoreAliasList.Add(notificationData.Aliases.ElementAt(i).Score.ToString());
                                         activeAliasList.Add(notificationData.Aliases.ElementAt(i).IsActive.ToString());

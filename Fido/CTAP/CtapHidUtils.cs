@@ -52,7 +52,7 @@ namespace Fido.CTAP
 
         /// <summary>
         /// Echoes the nonce and gives the channel: a new one for a broadcast request, else the request's own.
-        /// The device version tells which product the device emulates.
+        /// The device version tells which product the device emulates; the capabilities are CBOR and NMSG.
         /// </summary>
         public static CtapHid MakeInitResponse(CtapHid request, string emulatedDevice)
         {
@@ -63,7 +63,7 @@ namespace Fido.CTAP
                 channel = new[] { (byte)(next >> 24), (byte)(next >> 16), (byte)(next >> 8), (byte)next };
             }
             byte major = emulatedDevice == "PairingTool" ? (byte)2 : emulatedDevice == "PassKey" ? (byte)3 : (byte)1;
-            byte[] data = request.Data.Take(8).Concat(channel).Concat(new byte[] { 2, major, 0, 0, 0x05 }).ToArray();
+            byte[] data = request.Data.Take(8).Concat(channel).Concat(new byte[] { 2, major, 0, 0, 0x0C }).ToArray();
             return new CtapHid(request.ChannelId, CTAPHID_INIT, 0, (byte)data.Length, data);
         }
 

@@ -34,11 +34,11 @@ namespace Fido.Command
             }
         }
 
-        /// <summary>The security key, unless unknown or past its ExpireTime.</summary>
+        /// <summary>The security key, unless unknown, or past or missing its ExpireTime.</summary>
         protected SecurityKey ValidSecurityKey()
         {
             SecurityKey securityKey = SecurityKey.FindById(SecurityKeyId);
-            if (securityKey == null || (DateTime.TryParse(securityKey.ExpireTime, out DateTime expires) && expires < DateTime.Now))
+            if (securityKey == null || !DateTime.TryParse(securityKey.ExpireTime, out DateTime expires) || expires < DateTime.Now)
                 return null;
             return securityKey;
         }

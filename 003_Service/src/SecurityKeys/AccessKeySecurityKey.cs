@@ -140,6 +140,7 @@ namespace Service.SecurityKeys
             }
 
             Logger.Log.Debug(String.Format("Server response received: {0}", response));
+            string securityKeyId = _securityKeyId;
             _response = response;
 
             if (!String.IsNullOrEmpty(response.GetInfo))
@@ -149,11 +150,7 @@ namespace Service.SecurityKeys
                     UpdateGetInfo(response.GetInfo, true);
                 }
             }
-            string securityKeyId = _securityKeyId;
             System.Threading.Tasks.Task.Run(() => CheckOfflineAccess(response, securityKeyId));
-            // The server answers again: what changed offline goes to it.
-            SyncCredentials();
-            SyncOfflineLogs();
         }
 
 
@@ -492,6 +489,12 @@ namespace Service.SecurityKeys
                 }
                 else if (RouteMode == AccesskeyRouteMode.Online)
                 {
+                    // What was done offline reaches the server before the request does.
+                    if (OfflineLog.FindAll().Count > 0 || SecurityKey.FindAll().Any(k => k.SyncRequired))
+                    {
+                        _syncProvider.SyncDatabase();
+                        _offlineLogSyncProvider.Sync(false);
+                    }
                     _api.Process(new RestApiRequest
                     {
                         TaskID = TaskID,

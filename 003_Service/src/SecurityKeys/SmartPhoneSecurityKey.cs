@@ -178,9 +178,9 @@ namespace Service.SecurityKeys
             _api.SocketIO.Send(new ISmartPhone.SocketRequest
             {
                 RequestID = (ushort)(TaskID * 2),
-                DeviceID = ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
+                DeviceID = IsObrActive() ? null : ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
                 Message = CANCEL_REQUEST,
-                OBRToken = null,
+                OBRToken = IsObrActive() ? ServiceManager.Service.GlobalConfig.OBR.AccessToken : null,
                 ProximityID = null,
                 ChannelID = channelIdString
             });
