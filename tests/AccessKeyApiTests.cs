@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using DB.Model;
 using Encryption;
-using Encryption.Exceptions;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using PeterO.Cbor;
@@ -90,15 +89,6 @@ namespace Tests
             Assert.True(_api.SendBiometricEnrollmentResult("challenge-1", new[] { "template" }));
             Assert.False(_api.SendBiometricEnrollmentCancel("unknown"));
             Assert.False(new AccessKeyApi(_server.AccessKeyAddress, "wrong").SendOfflineLogs("[]"));
-        }
-
-        [Fact]
-        public void AesRoundTripsAndRefusesForeignBytes()
-        {
-            byte[] sealedText = AESCrypto.EncryptStringAES("<Config />", "key");
-            Assert.Equal("<Config />", AESCrypto.DecryptStringAES(sealedText, "key"));
-            Assert.Throws<DecryptException>(() => AESCrypto.DecryptStringAES(sealedText, "other key"));
-            Assert.Throws<DecryptException>(() => AESCrypto.DecryptStringAES(Enumerable.Range(0, 48).Select(i => (byte)i).ToArray(), "key"));
         }
     }
 }

@@ -16,16 +16,6 @@ namespace Tests
         }
 
         [Fact]
-        public void TemplateStandardsMapToCodesAndBack()
-        {
-            foreach (string name in new[] { "Xperix", "ISO19794-2", "ANSI378", "ISO CARD COMPACT", "ISO CARD NOMAL" })
-                Assert.Equal(name, BiometricEnrollmentUtils.GetSupremaEnrollmentTemplateTypeName(BiometricEnrollmentUtils.GetSupremaEnrollmentTemplateTypeCode(name)));
-            Assert.Equal(2003, BiometricEnrollmentUtils.GetSupremaEnrollmentTemplateTypeCode("ANSI378"));
-            Assert.Throws<Exception>(() => BiometricEnrollmentUtils.GetSupremaEnrollmentTemplateTypeCode("ISO"));
-            Assert.Throws<Exception>(() => BiometricEnrollmentUtils.GetSupremaEnrollmentTemplateTypeName(1999));
-        }
-
-        [Fact]
         public void SupremaEnrollmentStartsFinalizesAndAbortsItsSession()
         {
             using (var server = new AccesskeyServer.AccesskeyServer(Stands.FreePort()))

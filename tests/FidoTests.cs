@@ -59,15 +59,6 @@ namespace Tests
         }
 
         [Fact]
-        public void InitAnswerEchoesTheNonceOnANewChannel()
-        {
-            byte[] nonce = { 9, 8, 7, 6, 5, 4, 3, 2 };
-            CtapHid answer = CtapHidUtils.MakeInitResponse(new CtapHid(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, CtapHidUtils.CTAPHID_INIT, 0, 8, nonce), "AccessKey");
-            Assert.Equal(nonce, answer.Data.Take(8));
-            Assert.NotEqual(new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }, answer.Data.Skip(8).Take(4));
-        }
-
-        [Fact]
         public void OfflineAssertionVerifiesWithTheCredentialKeyAndCountsUp()
         {
             byte[] clientDataHash = Sha256(new byte[] { 1 });

@@ -99,7 +99,7 @@ namespace Fido.CTAP
     /// <summary>A BLE frame: command byte, two-byte big-endian length, payload; written as hex.</summary>
     public class CtapBle
     {
-        public const byte MSG = 0x83, ERROR = 0xBF;
+        public const byte MSG = 0x83;
         public byte Command { get; }
         public byte[] Data { get; }
 
@@ -133,7 +133,7 @@ namespace Fido.CTAP
             return BitConverter.ToString(bytes).Replace("-", "");
         }
 
-        internal static byte[] FromHex(string hex)
+        public static byte[] FromHex(string hex)
         {
             return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }

@@ -7,8 +7,7 @@ namespace Fido.CTAP
 {
     public static class CtapHidUtils
     {
-        public const byte CTAPHID_PING = 0x81, CTAPHID_MSG = 0x83, CTAPHID_INIT = 0x86, CTAPHID_CBOR = 0x90,
-            CTAPHID_CANCEL = 0x91, CTAPHID_KEEPALIVE = 0xBB, CTAPHID_ERROR = 0xBF;
+        public const byte CTAPHID_INIT = 0x86, CTAPHID_CBOR = 0x90, CTAPHID_CANCEL = 0x91, CTAPHID_KEEPALIVE = 0xBB;
         const byte FlagUserPresent = 0x01, FlagUserVerified = 0x04;
         static readonly byte[] Broadcast = { 0xFF, 0xFF, 0xFF, 0xFF };
         static uint s_nextChannel = 1;

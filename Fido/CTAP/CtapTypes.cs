@@ -57,11 +57,8 @@ namespace Fido.CTAP
         authenticatorGetAssertion = 0x02,
         authenticatorGetInfo = 0x04,
         authenticatorClientPin = 0x06,
-        authenticatorReset = 0x07,
-        authenticatorGetNextAssertion = 0x08,
         CTAP2_AUTHENTICATOR_MAKE_CREDENTIAL = authenticatorMakeCredential,
         CTAP2_AUTHENTICATOR_GET_ASSERTION = authenticatorGetAssertion,
-        CTAP2_AUTHENTICATOR_GET_INFO = authenticatorGetInfo,
         CTAP2_AUTHENTICATOR_CLIENT_PIN = authenticatorClientPin
     }
 

@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using Fido.CTAP;
 using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -71,7 +72,7 @@ namespace AccesskeyServer
         {
             used = null;
             ServerSecurityKey key = SecurityKey(securityKeyId);
-            byte[] frame = Bytes(requestFrame);
+            byte[] frame = CtapBle.FromHex(requestFrame);
             if (frame.Length < 4 || frame[0] != 0x83)
                 return Frame(InvalidCommand, null);
             byte command = frame[3];
@@ -98,9 +99,9 @@ namespace AccesskeyServer
                     byte[] signed = authData.Concat(request[2].GetByteString()).ToArray();
                     signer.BlockUpdate(signed, 0, signed.Length);
                     return Frame(Ok, CBORObject.NewMap()
-                        .Add(1, CBORObject.NewMap().Add("type", "public-key").Add("id", Bytes(used.Id)))
+                        .Add(1, CBORObject.NewMap().Add("type", "public-key").Add("id", CtapBle.FromHex(used.Id)))
                         .Add(2, authData).Add(3, signer.GenerateSignature())
-                        .Add(4, CBORObject.NewMap().Add("id", Bytes(used.UserId))));
+                        .Add(4, CBORObject.NewMap().Add("id", CtapBle.FromHex(used.UserId))));
                 case 0x06:
                     if (request.ContainsKey(2) && request[2].AsInt32() == 1)
                         return Frame(Ok, CBORObject.NewMap().Add(3, key.Retries));
@@ -137,7 +138,7 @@ namespace AccesskeyServer
             data.AddRange(Enumerable.Reverse(BitConverter.GetBytes(credential.Counter)));
             if (attested)
             {
-                byte[] id = Bytes(credential.Id);
+                byte[] id = CtapBle.FromHex(credential.Id);
                 data.AddRange(Aaguid);
                 data.Add((byte)(id.Length >> 8));
                 data.Add((byte)id.Length);
@@ -153,11 +154,6 @@ namespace AccesskeyServer
         {
             var q = new ECPublicKeyParameters(key.Parameters.G.Multiply(key.D).Normalize(), key.Parameters);
             return Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(q).GetDerEncoded());
-        }
-
-        public static byte[] Bytes(string hex)
-        {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
         }
     }
 }

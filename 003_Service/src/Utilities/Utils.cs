@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using Service.Configuration;
 
@@ -42,7 +41,7 @@ namespace Service.Utilities
 
         public static byte[] StringToByteArray(string hex)
         {
-            return Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            return Fido.CTAP.CtapBle.FromHex(hex);
         }
 
         /// <summary>A proxy type of the three known, and an absolute http(s) proxy URL.</summary>

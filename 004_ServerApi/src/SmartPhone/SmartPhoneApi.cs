@@ -20,14 +20,12 @@ namespace ServerApi.SmartPhone
     {
         public const int DEFAULT_RESPONSE_TIMEOUT_MS = 10000;
         public readonly string ServerAddress;
-        public string Token;
         public readonly SocketIO SocketIO;
         private readonly ProxyConfig _proxyConfig;
 
         public SmartPhoneApi(string serverAddress, string token, bool useSocketIO, ProxyConfig proxy)
         {
             ServerAddress = serverAddress;
-            Token = token;
             _proxyConfig = proxy;
             if (useSocketIO)
                 SocketIO = new SocketIO(serverAddress, token, proxy);
