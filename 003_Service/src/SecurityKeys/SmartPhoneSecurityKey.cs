@@ -174,13 +174,14 @@ namespace Service.SecurityKeys
 
             Logger.Log.Debug($"[SmartPhoneSecurityKey.SendCancelToServer] Sending cancel to the server.");
             var channelIdString = BitConverter.ToString(request.ChannelId).Replace("-", "");
+            bool obr = IsObrActive();
 
             _api.SocketIO.Send(new ISmartPhone.SocketRequest
             {
                 RequestID = (ushort)(TaskID * 2),
-                DeviceID = IsObrActive() ? null : ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
+                DeviceID = obr ? null : ServiceManager.Service.GlobalConfig.PairedDevice.DeviceID,
                 Message = CANCEL_REQUEST,
-                OBRToken = IsObrActive() ? ServiceManager.Service.GlobalConfig.OBR.AccessToken : null,
+                OBRToken = obr ? ServiceManager.Service.GlobalConfig.OBR.AccessToken : null,
                 ProximityID = null,
                 ChannelID = channelIdString
             });
