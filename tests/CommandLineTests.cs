@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
-using GrpcClients;
 using Xunit;
 using Config = Service.Configuration.Config;
 
@@ -18,9 +16,8 @@ namespace Tests
         public CommandLineTests()
         {
             Directory.CreateDirectory(_services);
-            string bin = AppDomain.CurrentDomain.BaseDirectory;
-            File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), string.Format("mono \"{0}\" AccessKey Card", Path.Combine(bin, "Service.exe")));
-            File.WriteAllText(Path.Combine(_services, "AccesskeyReaderService.cmd"), string.Format("env TAG_READER_CARD=04A1B2C3 mono \"{0}\"", Path.Combine(bin, "TagReaderService.exe")));
+            RegisterService("Card");
+            File.WriteAllText(Path.Combine(_services, "AccesskeyReaderService.cmd"), string.Format("env TAG_READER_CARD=04A1B2C3 mono \"{0}\"", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "TagReaderService.exe")));
             File.Delete(Config.GetConfigFileLocation());
             AccesskeyServer.Registration.Register(_server.AccessKeyAddress);
         }
@@ -52,13 +49,10 @@ namespace Tests
             }
         }
 
-        static void WaitForService()
+        /// <summary>The service registered for net as the real program in that mode.</summary>
+        void RegisterService(string mode)
         {
-            for (int i = 0; ; i++, Thread.Sleep(500))
-            {
-                try { ServiceManagerGrpcApi.GetConfig(); Thread.Sleep(500); return; }
-                catch (Exception) when (i < 60) { }
-            }
+            File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), string.Format("mono \"{0}\" AccessKey {1}", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Service.exe"), mode));
         }
 
         static void SetMode(Config.AccesskeyMode mode)
@@ -77,7 +71,6 @@ namespace Tests
 
             Assert.Contains("started successfully", Run("start"));
             Assert.Contains("started successfully", Run("start", "-r"));
-            WaitForService();
             string up = Run("status");
             Assert.Contains("Accesskey Service is running.", up);
             Assert.Contains("Driver is Enabled", up);
@@ -93,12 +86,10 @@ namespace Tests
             Assert.Contains("Driver is Enabled", Run("status"));
 
             Assert.Contains("SKIP SSL Errors Current Status: True", Run("skip-ssl"));
-            WaitForService();
             Assert.Contains("Skip SSL Error is True", Run("status"));
 
             Assert.Contains("Invalid mode: sometimes", Run("dev-mode", "-o", "sometimes"));
             Run("dev-mode", "-a", _server.AccessKeyAddress, "-o", "offline");
-            WaitForService();
             Assert.Equal("offline", Config.Load().Dev.Offline);
 
             Assert.Contains("started successfully", Run("restart", "-r"));
@@ -109,7 +100,7 @@ namespace Tests
             Assert.DoesNotContain("Exception", again);
             Assert.Contains("Accesskey Service is not running", Run("status"));
 
-            File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), "sleep 60");
+            RegisterService("Suprema");
             SetMode(Config.AccesskeyMode.Suprema);
             Assert.Contains("started successfully", Run("start"));
             Assert.Contains("started successfully", Run("restart"));
@@ -120,7 +111,7 @@ namespace Tests
         [Fact]
         public void ProxyAndPinPolicyCommandsKeepTheirSettings()
         {
-            File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), "sleep 60");
+            Assert.Contains("No PIN policy is set.", Run("get-pin-policy"));
             Run("set-proxy");
             Assert.Contains("System default proxy settings", Run("get-proxy"));
             Run("set-proxy", "-A", "proxy.local", "-P", "3128");
@@ -131,7 +122,6 @@ namespace Tests
             Run("remove-proxy");
             Assert.Contains("No proxy settings configured.", Run("get-proxy"));
 
-            Assert.Contains("No PIN policy is set.", Run("get-pin-policy"));
             Run("set-pin-policy", "-p", "pin_prohibited");
             Assert.Contains("The PIN Policy is: PinProhibited", Run("get-pin-policy"));
             Run("set-pin-policy", "-p", "pin_required");
@@ -144,7 +134,7 @@ namespace Tests
         [Fact]
         public void FingerprintConfigCommandsSaveDefaultsAndCheckUpdates()
         {
-            File.WriteAllText(Path.Combine(_services, "AccesskeyService.cmd"), "sleep 60");
+            RegisterService("Suprema");
             SetMode(Config.AccesskeyMode.Suprema);
             Assert.Contains("Saving the default values", Run("get-suprema-config"));
             Assert.Equal(2001, Config.Load().SupremaConfiguration.TemplateType);
@@ -155,6 +145,7 @@ namespace Tests
             Assert.Contains("Invalid option!", Run("update-suprema-config", "-c", "TemplateStandard"));
             Assert.Contains("not a valid Suprema configuration", Run("update-suprema-config", "-c", "Brightness", "7"));
 
+            RegisterService("ZenlaNia");
             SetMode(Config.AccesskeyMode.ZenlaNia);
             Assert.Contains("Saving the default values", Run("get-zenlania-config"));
             Run("update-zenlania-config", "-c", "ProxyType", "2", "ProxyURL", "http://127.0.0.1:9/WebKeyProxy/WebKeyProxy");
