@@ -57,6 +57,26 @@ namespace Tests
         }
 
         [Fact]
+        public void TimedOutIdentifyIsAbortedSoTheNextOperationRuns()
+        {
+            PlaceFinger("hank");
+            Assert.Equal(ZenlaNiaStatusCode.Success, new ZenlaNiaApi(Environment.Enrollment).Enroll("hank", 5000));
+            var silentProxy = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            silentProxy.Start();
+            try
+            {
+                string url = string.Format("http://127.0.0.1:{0}/WebKeyProxy/WebKeyProxy", ((System.Net.IPEndPoint)silentProxy.LocalEndpoint).Port);
+                var api = new ZenlaNiaApi(Environment.Authentication, new Config(url, "key", Config.ProxyTypeEnum.Custom_Pass_Through));
+                Assert.Equal(ZenlaNiaStatusCode.Fail, api.Identify(1000).StatusCode);
+                Assert.Equal(ZenlaNiaStatusCode.Success, api.DeleteUser("hank", 5000));
+            }
+            finally
+            {
+                silentProxy.Stop();
+            }
+        }
+
+        [Fact]
         public void ProxyErrorCodeGivesFail()
         {
             PlaceFinger("grace");

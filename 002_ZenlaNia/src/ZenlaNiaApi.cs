@@ -191,14 +191,14 @@ namespace ZenlaNia
         {
             ZenlaNiaIdentificationResponse idResponse = new ZenlaNiaIdentificationResponse();
 
-            // webKeyNextOp is set before the state check, so it stays set even when another op is
-            // running and this call fails.
-            webKeyNextOp = WebKeyOp.IdentificationStart;
+            // webKeyNextOp is set only once no other op is running, so a refused call leaves the
+            // running op's queued follow-up in place.
             _identificationComplete = false;
 
             switch (webKeyCurrentOp)
             {
                 case WebKeyOp.None:
+                    webKeyNextOp = WebKeyOp.IdentificationStart;
                     if (webKeySession == null)
                     {
                         Log.Error("ZenlaNia service was not initialized!");
@@ -280,14 +280,13 @@ namespace ZenlaNia
 
         public ZenlaNiaStatusCode Verify(string personID, int timeout = 10000)
         {
-            webKeyNextOp = WebKeyOp.VerificationStart;
-            _personID = personID;
-
             _verificationComplete = false;
 
             switch (webKeyCurrentOp)
             {
                 case WebKeyOp.None:
+                    webKeyNextOp = WebKeyOp.VerificationStart;
+                    _personID = personID;
                     if (webKeySession == null)
                     {
                         Log.Error("ZenlaNia service was not initialized!");
@@ -341,16 +340,15 @@ namespace ZenlaNia
         public ZenlaNiaStatusCode Enroll(string personID, int timeout, string enrollmentCode = "",
             AliasOptions aliasHandlingType = AliasOptions.NoAlias)
         {
-            webKeyNextOp = WebKeyOp.AddUserEnroll;
             _enrollmentComplete = false;
-
-            _personID = personID;
-            this.enrollmentCode = enrollmentCode;
-            this.aliasHandlingType = (int) aliasHandlingType;
 
             switch (webKeyCurrentOp)
             {
                 case WebKeyOp.None:
+                    webKeyNextOp = WebKeyOp.AddUserEnroll;
+                    _personID = personID;
+                    this.enrollmentCode = enrollmentCode;
+                    this.aliasHandlingType = (int) aliasHandlingType;
                     if (webKeySession == null)
                     {
                         Log.Error("ZenlaNia service was not initialized!");
@@ -410,11 +408,11 @@ namespace ZenlaNia
         public ZenlaNiaStatusCode DeleteUser(string personID, int timeout = 10000)
         {
             _userDeletionComplete = false;
-            _personID = personID;
 
             switch (webKeyCurrentOp)
             {
                 case WebKeyOp.None:
+                    _personID = personID;
                     if (webKeySession == null)
                     {
                         Log.Error("ZenlaNia service was not initialized!");
@@ -467,9 +465,6 @@ namespace ZenlaNia
         public ZenlaNiaStatusCode AddUser(string personID, string enrollmentCode = "", AliasOptions aliasHandlingType = AliasOptions.NoAlias, int timeout = 10000)
         {
             _userAddingComplete = false;
-            _personID = personID;
-            this.enrollmentCode = enrollmentCode;
-            this.aliasHandlingType = (int) aliasHandlingType;
 
             // Adding without enrolling works only with proxy type 0. For other types, StartAddUser
             // skips AddPerson and goes straight to enrollment.
@@ -482,6 +477,9 @@ namespace ZenlaNia
             switch (webKeyCurrentOp)
             {
                 case WebKeyOp.None:
+                    _personID = personID;
+                    this.enrollmentCode = enrollmentCode;
+                    this.aliasHandlingType = (int) aliasHandlingType;
                     if (webKeySession == null)
                     {
                         Log.Error("ZenlaNia service was not initialized!");
@@ -645,6 +643,7 @@ namespace ZenlaNia
             catch (Exception ex)
             {
                 Log.Error("Unable to start WEB-key local service: " + ex.Message);
+                ShutdownWebKey();
                 return false;
             }
 
@@ -677,6 +676,7 @@ namespace ZenlaNia
             {
 
                 Log.Error("Unable to initialize WEB-key library: " + webKeyException.Message);
+                ShutdownWebKey();
                 return false;
             }
 
@@ -690,7 +690,7 @@ namespace ZenlaNia
         {
             // Polls every 100 ms for timeout/100 rounds. For example, 10000 gives 100 checks,
             // about 10 s, and 250 gives 2 checks, about 200 ms. A timeout below 100 waits zero
-            // rounds and returns at once, and nothing signals that the wait timed out.
+            // rounds. When the wait runs out, the running op is aborted and the state made idle.
             for (int i = 0; i < (timeout / 100); i++)
             {
                 Thread.Sleep(100);
@@ -735,6 +735,10 @@ namespace ZenlaNia
                         break;
                 }
             }
+
+            AbortWebKeyOp();
+            webKeyCurrentOp = WebKeyOp.None;
+            webKeyNextOp = WebKeyOp.None;
 
         }
         #endregion
@@ -1002,14 +1006,14 @@ namespace ZenlaNia
 
                                 _personID = notificationData.PersonID;
 
-                                _identificationComplete = true;
                                 _userIdentified = true;
+                                _identificationComplete = true;
                             }
                             else
                             {
                                 Log.Info("WEB-key reports a successful verification for user: " + notificationData.PersonID);
-                                _verificationComplete = true;
                                 _userVerified = true;
+                                _verificationComplete = true;
                             }
                         }
 
@@ -1027,8 +1031,8 @@ namespace ZenlaNia
                         webKeyCurrentOp = WebKeyOp.None;
                         webKeyNextOp = WebKeyOp.None;
 
-                        _enrollmentComplete = true;
                         _userEnrolled = true;
+                        _enrollmentComplete = true;
 
                         break;
 
@@ -1044,8 +1048,8 @@ namespace ZenlaNia
 
                             case WebKeyOp.DeleteUser:
                                 Log.Info("WEB-key reports it successfully removed user: " + _personID);
-                                _userDeletionComplete = true;
                                 _userDeleted = true;
+                                _userDeletionComplete = true;
                                 break;
                         }
 
@@ -1093,8 +1097,8 @@ namespace ZenlaNia
                                 // Unlike other errors, these two codes set _userIdentified back to
                                 // false after the null above, so Identify reports PersonNotFound
                                 // instead of Fail.
-                                _identificationComplete = true;
                                 _userIdentified = false;
+                                _identificationComplete = true;
 
                                 webKeyCurrentOp = WebKeyOp.None;
                                 webKeyNextOp = WebKeyOp.None;
@@ -1102,8 +1106,8 @@ namespace ZenlaNia
                             case 1020:
                                 Log.Error("Authentication failed. No record match found.");
 
-                                _identificationComplete = true;
                                 _userIdentified = false;
+                                _identificationComplete = true;
 
                                 webKeyCurrentOp = WebKeyOp.None;
                                 webKeyNextOp = WebKeyOp.None;
@@ -1120,8 +1124,9 @@ namespace ZenlaNia
                                     // During AddUserEnroll, an "already exists" error does not end
                                     // the flow. StartNextOp promotes the op that StartAddUser
                                     // queued (EnrollmentStart), so an existing person still goes
-                                    // on to enrollment.
+                                    // on to enrollment, and Enroll goes on waiting for its outcome.
                                     StartNextOp();
+                                    return true;
                                 }
 
                                 break;
@@ -1138,6 +1143,7 @@ namespace ZenlaNia
                                     // AddUserEnroll moves on to the queued op, and any other op is
                                     // reset to None.
                                     StartNextOp();
+                                    return true;
                                 }
                                 break;
                             case 1029:
@@ -1152,8 +1158,8 @@ namespace ZenlaNia
                                 break;
                         }
 
-                        // Every error sets all completion flags, so whichever public method is
-                        // waiting stops polling at once. The outcome flags were set to null above,
+                        // Every other error sets all completion flags, so whichever public method
+                        // is waiting stops polling at once. The outcome flags were set to null above,
                         // so the caller sees neither success nor a plain "not found".
                         _enrollmentComplete = true;
                         _identificationComplete = true;
