@@ -220,12 +220,14 @@ namespace Service.Configuration
             Config other = obj as Config;
             if (other == null) return false;
 
-            // Device and OBR are compared by reference, so two separately loaded configs with
-            // equal contents still compare unequal.
+            // Device, OBR and Dev are compared by reference, so two separately loaded configs with
+            // equal contents still compare unequal. The fields are those that GetHashCode combines.
             return Token == other.Token &&
                 PairedDevice == other.PairedDevice &&
                 OBR == other.OBR &&
-                AppID == other.AppID;
+                AppID == other.AppID &&
+                ServerPublicKey == other.ServerPublicKey &&
+                Dev == other.Dev;
         }
 
         public override int GetHashCode()

@@ -196,7 +196,7 @@ namespace Service.SecurityKeys
                         {
                             if (offlineCredential.Pin != null)
                             {
-                                var dbSecurityKey = new SecurityKey();
+                                SecurityKey dbSecurityKey = null;
                                 if (securityKeyId != null)
                                 {
                                     dbSecurityKey = SecurityKey.FindById(securityKeyId);

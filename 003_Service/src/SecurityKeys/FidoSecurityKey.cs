@@ -42,6 +42,7 @@ namespace Service.SecurityKeys
         protected bool IsDelivered;
         private CtapHid _getInfo;
         private Timer KeepAliveTimer;
+        private readonly object _keepAliveLock = new object();
         private ushort _taskID;
         private ushort _keepAliveCount = 0;
         protected CtapHid _offlineResponse;
@@ -131,30 +132,36 @@ namespace Service.SecurityKeys
         }
         /// <summary>
         /// Runs on a thread-pool thread every 50 ms until a response arrives or the count runs out;
-        /// both exits stop the timer and mark sending as finalized.
+        /// both exits stop the timer and mark sending as finalized. A tick that runs after the
+        /// timer was stopped does nothing, and a new request waits for a running tick to end.
         /// </summary>
         private void OnKeepAliveTimerEvent(object sender, EventArgs args)
         {
-            _keepAliveCount += 1;
-            var  response = GetResponse();
-            if (response == null) {
-                if (_keepAliveCount < MAX_KEEP_ALIVE_COUNT) {
-                    Router.ResponseReady(this, MakeKeepAlivePacket(ChannelId, KeepAliveType), TaskID);
+            lock (_keepAliveLock)
+            {
+                if (!KeepAliveTimer.Enabled)
+                    return;
+                _keepAliveCount += 1;
+                var  response = GetResponse();
+                if (response == null) {
+                    if (_keepAliveCount < MAX_KEEP_ALIVE_COUNT) {
+                        Router.ResponseReady(this, MakeKeepAlivePacket(ChannelId, KeepAliveType), TaskID);
+                    }
+                    else {
+                        Logger.Log.Info("Timed out processing request, canceled sending keepalive.");
+
+                        KeepAliveTimer.Stop();
+                        KeepAliveSendingFinalized = true;
+                        Router.ResponseReady(this, MakeCborResponse(CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, ChannelId), TaskID);
+                    }
                 }
                 else {
-                    Logger.Log.Info("Timed out processing request, canceled sending keepalive.");
-
+                    // Stopped before the answer goes out: the host may send its next request at once,
+                    // and that request's keep-alives must not be stopped here.
                     KeepAliveTimer.Stop();
                     KeepAliveSendingFinalized = true;
-                    Router.ResponseReady(this, MakeCborResponse(CtapStatusCode.CTAP2_ERR_OPERATION_DENIED, ChannelId), TaskID);
+                    Router.ResponseReady(this, response, TaskID);
                 }
-            }
-            else {
-                // Stopped before the answer goes out: the host may send its next request at once,
-                // and that request's keep-alives must not be stopped here.
-                KeepAliveTimer.Stop();
-                KeepAliveSendingFinalized = true;
-                Router.ResponseReady(this, response, TaskID);
             }
         }
 
@@ -165,9 +172,12 @@ namespace Service.SecurityKeys
         public void OnFidoRequestReceived(CtapHid request, ushort taskID = 0)
         {
             CtapHid response;
-            KeepAliveTimer.Stop();
-            _keepAliveCount = 0;
-            _taskID = taskID;
+            lock (_keepAliveLock)
+            {
+                KeepAliveTimer.Stop();
+                _keepAliveCount = 0;
+                _taskID = taskID;
+            }
 
             request = PreProcessIncomingRequest(request);
 

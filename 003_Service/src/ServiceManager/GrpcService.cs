@@ -140,6 +140,7 @@ namespace Service.ServiceManager
             catch (Exception e)
             {
                 Log.Error(e.Message);
+                throw new RpcException(new Status(StatusCode.Internal, e.Message));
             }
 
             
@@ -235,6 +236,7 @@ namespace Service.ServiceManager
             catch (Exception e)
             {
                 Log.Error(e.Message);
+                throw new RpcException(new Status(StatusCode.Internal, e.Message));
             }
 
             return Task.FromResult(configResponse);
