@@ -23,8 +23,8 @@ namespace Suprema
         public UFScannerManager ScannerManager;
         public UFMatcher Matcher;
         /// <summary>
-        /// Replaced by Scanners[0] on each capture or abort; the instance created during
-        /// initialization only serves to hook CaptureEvent.
+        /// Replaced by Scanners[0] on each capture or abort; CaptureEvent is hooked on that
+        /// device's scanner at each capture.
         /// </summary>
         public UFScanner Scanner;
         /// <summary>
@@ -228,6 +228,8 @@ namespace Suprema
             }
 
             Scanner = ScannerManager.Scanners[0];
+            Scanner.CaptureEvent -= OnCaptureEvent;
+            Scanner.CaptureEvent += OnCaptureEvent;
 
             //set configuration
             Scanner.nTemplateType = _supremaConfig.TemplateType;
@@ -269,6 +271,7 @@ namespace Suprema
                             Scanner.GetFPQuality(imageBytes, bitmap.Width, bitmap.Height, out int imageQuality);
 
                             Console.WriteLine("UFScanner imageQuality: " + imageQuality);
+                            bitmap.Dispose();
                         }
                         else
                         {
@@ -341,11 +344,13 @@ namespace Suprema
         /// <returns>Success or error if the initialization fails</returns>
         private SupremaMatcherStatucCode InitializeScanner()
         {
-            // Runs again on every retry, creating a new form and manager each time without
-            // releasing the old ones.
+            // Runs again on every retry; the form and manager of the failed setup are released
+            // before new ones are made.
             _scannerInitialized = false;
             try
             {
+                ScannerManager?.Uninit();
+                _dummyForm?.Dispose();
                 _dummyForm = new Form();
                 ScannerManager = new UFScannerManager(_dummyForm);
                 Scanner = new UFScanner();
@@ -357,7 +362,6 @@ namespace Suprema
                     // Handlers are attached only after Init succeeds, so a failed setup leaves no
                     // events hooked.
                     ScannerManager.ScannerEvent += new UFS_SCANNER_PROC(OnScannerEvent);
-                    Scanner.CaptureEvent += new UFS_CAPTURE_PROC(OnCaptureEvent);
                     _scannerInitialized = true;
 
                     return SupremaMatcherStatucCode.OK;

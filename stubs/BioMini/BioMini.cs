@@ -50,6 +50,12 @@ namespace BioMini
             ScannerEvent?.Invoke(this, new UFScannerManagerScannerEventArgs { SensorOn = true });
             return UFS_STATUS.OK;
         }
+
+        public UFS_STATUS Uninit()
+        {
+            Scanners.Clear();
+            return UFS_STATUS.OK;
+        }
     }
 
     public class UFScanner
@@ -57,9 +63,7 @@ namespace BioMini
         public const string FingerImageSetting = "BIOMINI_FINGER_IMAGE";
         const int Grid = 32;
 
-        // Capture events go to every handler hooked on any scanner object, as the SDK's device does.
-        static event UFS_CAPTURE_PROC s_captureEvent;
-        public event UFS_CAPTURE_PROC CaptureEvent { add { s_captureEvent += value; } remove { s_captureEvent -= value; } }
+        public event UFS_CAPTURE_PROC CaptureEvent;
 
         public int nTemplateType = 2001;
         public int TemplateSize = 1024;
@@ -89,7 +93,7 @@ namespace BioMini
                     if (!string.IsNullOrEmpty(path) && File.Exists(path))
                     {
                         s_image = new Bitmap(new MemoryStream(File.ReadAllBytes(path)));
-                        s_captureEvent?.Invoke(this, new UFScannerCaptureEventArgs { FingerOn = true });
+                        CaptureEvent?.Invoke(this, new UFScannerCaptureEventArgs { FingerOn = true });
                         return UFS_STATUS.OK;
                     }
                     if (Timeout > 0 && DateTime.Now >= end)
@@ -112,7 +116,7 @@ namespace BioMini
 
         public UFS_STATUS GetCaptureImageBuffer(out Bitmap bitmap, out int pitch)
         {
-            bitmap = s_image;
+            bitmap = s_image == null ? null : new Bitmap(s_image);
             pitch = bitmap == null ? 0 : bitmap.Width;
             return bitmap == null ? UFS_STATUS.ERR_NO_DATA : UFS_STATUS.OK;
         }

@@ -76,7 +76,7 @@ namespace ServerApi.AccessKey
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
 
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
 
             var createAppRequest = new RestSharp.RestRequest("apps", RestSharp.Method.Get);
             createAppRequest.AddHeader("Content-Type", "application/json");
@@ -110,7 +110,7 @@ namespace ServerApi.AccessKey
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
 
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
 
             var request = new RestSharp.RestRequest($"credentials/{credentialID}", RestSharp.Method.Get);
             request.AddHeader("Authorization", Token);
@@ -154,7 +154,7 @@ namespace ServerApi.AccessKey
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
 
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
 
             var request = new RestSharp.RestRequest("logs/sync", RestSharp.Method.Post);
             request.AddHeader("Authorization", Token);
@@ -205,7 +205,7 @@ namespace ServerApi.AccessKey
                     req.AddParameter("msgRequest", request.Data, RestSharp.ParameterType.GetOrPost);
                     req.AddParameter("id", request.ID, RestSharp.ParameterType.GetOrPost);
                     req.AddParameter("type", request.Type, RestSharp.ParameterType.GetOrPost);
-                    var client = new RestSharp.RestClient(options);
+                    using var client = new RestSharp.RestClient(options);
                     var response = client.Post(req);
 
                     this.ResponseReady(new RestApiResponse(Newtonsoft.Json.Linq.JObject.Parse(response.Content), request.TaskID));
@@ -259,7 +259,7 @@ namespace ServerApi.AccessKey
             req.AddHeader("Accept", "application/json");
             req.AddJsonBody(new System.Collections.Generic.Dictionary<string, dynamic>() { { "credentials", syncRequest } });
 
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
             var response = client.Post(req);
             var content = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
 
@@ -306,7 +306,7 @@ namespace ServerApi.AccessKey
             req.AddHeader("Accept", "application/json");
             req.AddJsonBody(new System.Collections.Generic.Dictionary<string, dynamic> { { "securityKeyDevices", syncRequest } });
 
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
             var response = client.Post(req);
             var content = Newtonsoft.Json.Linq.JObject.Parse(response.Content);
 
@@ -357,7 +357,7 @@ namespace ServerApi.AccessKey
             {
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
             var request = new RestSharp.RestRequest("fingerprint/enrollment/start", RestSharp.Method.Post);
             request.AddHeader("Authorization", Token);
             request.AddHeader("Content-Type", "application/json");
@@ -407,7 +407,7 @@ namespace ServerApi.AccessKey
             {
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
             var request = new RestSharp.RestRequest($"fingerprint/enrollment/cancel/{challenge}", RestSharp.Method.Put);
             request.AddHeader("Authorization", Token);
             request.AddHeader("Content-Type", "application/json");
@@ -449,7 +449,7 @@ namespace ServerApi.AccessKey
             {
                 options.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => { return true; };
             }
-            var client = new RestSharp.RestClient(options);
+            using var client = new RestSharp.RestClient(options);
             var request = new RestSharp.RestRequest("fingerprint/enrollment/fulfill", RestSharp.Method.Post);
             request.AddHeader("Authorization", Token);
             request.AddHeader("Content-Type", "application/json");

@@ -47,7 +47,8 @@ namespace ServerApi.SmartPhone
                 ["PCName"] = Environment.MachineName,
                 ["userName"] = Utilities.Utils.GetUserName()
             }.ToString(), DataFormat.Json);
-            RestResponse response = new RestClient(options).Post(request);
+            using var client = new RestClient(options);
+            RestResponse response = client.Post(request);
             JObject content = JObject.Parse(response.Content);
             return new InitResponse { AppID = (string)content["appId"], Token = (string)content["token"] };
         }
