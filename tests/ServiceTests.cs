@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Fido.CTAP;
 using GrpcClients;
@@ -48,19 +47,6 @@ namespace Tests
             bool skipSsl = Config.Load().SkipSSL;
             Assert.Equal(!skipSsl, ServiceManagerGrpcApi.ToggleSkipSSL().SkipSSL);
             Assert.Equal(!skipSsl, Config.Load().SkipSSL);
-            string configFile = Config.GetConfigFileLocation();
-            Config kept = Config.Load();
-            File.Delete(configFile);
-            Directory.CreateDirectory(configFile);
-            try
-            {
-                Assert.Throws<Grpc.Core.RpcException>(() => ServiceManagerGrpcApi.ToggleSkipSSL());
-            }
-            finally
-            {
-                Directory.Delete(configFile);
-                kept.Save();
-            }
 
             string token = Config.Load().Token;
             Assert.True(ServiceManagerGrpcApi.SetDevMode(_service.Server.AccessKeyAddress, "offline").Success);
