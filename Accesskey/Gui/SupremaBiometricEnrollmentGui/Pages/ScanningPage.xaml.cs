@@ -425,7 +425,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
 
                 if (MessageBox.Show("Do you want to finalize the enrolled finger" + sFlag + "?!", "DaldaBex Accesskey", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
                 {
-                    FianlizeEnrollment();
+                    FinalizeEnrollment();
                     return;
                 }
             }
@@ -433,7 +433,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
             // Set directly without the fade, so the text is shown before the abort call blocks.
             Message.Text = "Aborting the enrollment. Please wait...";
 
-            await EnrollmentAbotingTask();
+            await EnrollmentAbortingTask();
             if (!_abortingResult)
                 Logger.Log.Error("Could not sent the enrollment stop signal to DaldaBex server!");
 
@@ -458,7 +458,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
 
         private void FinalizeButtonClick(object sender, RoutedEventArgs e)
         {
-            FianlizeEnrollment();
+            FinalizeEnrollment();
         }
 
         /// <summary>
@@ -466,7 +466,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
         /// template, each encoded with its size. The window's static property carries them to the
         /// finalizing page.
         /// </summary>
-        private void FianlizeEnrollment()
+        private void FinalizeEnrollment()
         {
             SupremaBiometricEnrollmentWindow.SupremaFinalEnrollmentData = new string[_maxNumberOfFingers];
             string[] allTemplatesString = new string[_finalEnrollmentFingerprintTemplateCollection.Count];
@@ -499,7 +499,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
 
                     try
                     {
-                        // _isScanning tells EnrollmentAbotingTask whether a capture must be
+                        // _isScanning tells EnrollmentAbortingTask whether a capture must be
                         // stopped.
                         _isScanning = true;
                         fingerprintTemplate = _supremaApi.GetFingerprintTemplate(SupremaBiometricEnrollmentWindow.EnrollmentInstance.EnrollmentTimeout);
@@ -538,7 +538,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
         /// Runs on the thread pool so the UI can show the aborting message while the server and
         /// scanner calls block. The scanner is only told to stop if a capture is in progress.
         /// </summary>
-        private async Task EnrollmentAbotingTask()
+        private async Task EnrollmentAbortingTask()
         {
             await Task.Run(() =>
             {

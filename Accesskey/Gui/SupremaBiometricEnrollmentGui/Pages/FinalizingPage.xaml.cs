@@ -37,7 +37,7 @@ namespace Accesskey.Gui.SupremaBiometricEnrollmentGui.Pages
 			}).ConfigureAwait(true);
 
 			if (_finalized)
-				SupremaBiometricEnrollmentWindow.GoToPage("/Gui/SupremaBiometricEnrollmentGui/Pages/successpage.xaml");
+				SupremaBiometricEnrollmentWindow.GoToPage("/Gui/SupremaBiometricEnrollmentGui/Pages/SuccessPage.xaml");
 			else
 				ShowFinalizationFailed();
 		}
