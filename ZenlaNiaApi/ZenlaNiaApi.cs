@@ -468,7 +468,7 @@ namespace ZenlaNia
 
             // Adding without enrolling works only with proxy type 0. For other types, StartAddUser
             // skips AddPerson and goes straight to enrollment.
-            if (_zenlaNiaConfig.ProxyType != 0)
+            if (_zenlaNiaConfig.ProxyType != (int)Config.ProxyTypeEnum.Standard)
             {
                 Log.Error("Pre enrollment feature does not work when proxy is not in standard type.");
                 return ZenlaNiaStatusCode.Fail;
@@ -539,7 +539,7 @@ namespace ZenlaNia
             activeAliasList.Clear();
 
             // StartAliasSearch has no branch for proxy type 1, so that type is refused up front.
-            if (_zenlaNiaConfig.ProxyType == 1)
+            if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Custom_Smart)
             {
                 Log.Error("The WEB-key alias search functionality isn't available for the smart custom proxy yet!");
                 response.StatusCode = ZenlaNiaStatusCode.Fail;
@@ -1207,7 +1207,7 @@ namespace ZenlaNia
                 Log.Info("Configuring WEB-key for 1:1 verification against personID: " + _personID);
             }
 
-            if (_zenlaNiaConfig.ProxyType == 0)
+            if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Standard)
             {
                 try
                 {
@@ -1223,7 +1223,7 @@ namespace ZenlaNia
                     return;
                 }
             }
-            else if (_zenlaNiaConfig.ProxyType == 1)
+            else if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Custom_Smart)
             {
                 ProxyResponse proxyResponse = new ProxyResponse();
                 Log.Info("Starting 'Smart' WEB-key identification process.");
@@ -1331,7 +1331,7 @@ namespace ZenlaNia
                 }
             }
 
-           if (_zenlaNiaConfig.ProxyType == 0)
+           if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Standard)
             {
                 // A non-empty enrollment code is passed through unchanged. An empty one is
                 // replaced by the fixed code in the branch below.
@@ -1397,7 +1397,7 @@ namespace ZenlaNia
             args.AliasHandling = (TransactionParams.AliasHandlingEnum)aliasHandlingType;
 
 
-            if (_zenlaNiaConfig.ProxyType == 0)
+            if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Standard)
             {
                 try
                 {
@@ -1414,7 +1414,7 @@ namespace ZenlaNia
                 }
                 Log.Info("WEB-key 'Standard' enrollment process started.");
             }
-            else if (_zenlaNiaConfig.ProxyType == 1)
+            else if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Custom_Smart)
             {
                 ProxyResponse proxyResponse = new ProxyResponse();
 
@@ -1492,7 +1492,7 @@ namespace ZenlaNia
                 webKeyNextOp = WebKeyOp.None;
                 return;
             }
-            else if (_zenlaNiaConfig.ProxyType == 0)
+            else if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Standard)
             {
                 try
                 {
@@ -1511,7 +1511,7 @@ namespace ZenlaNia
 
                 Log.Info("'Standard' WEB-key alias search process started.");
             }
-            else if (_zenlaNiaConfig.ProxyType == 2)
+            else if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Custom_Pass_Through)
             {
                 try
                 {
@@ -1560,7 +1560,7 @@ namespace ZenlaNia
         {
             string remoteSubmitDataBase64 = Convert.ToBase64String(remoteSubmitData);
 
-            if (_zenlaNiaConfig.ProxyType == 1)
+            if (_zenlaNiaConfig.ProxyType == (int)Config.ProxyTypeEnum.Custom_Smart)
             {
                 ProxyResponse proxyResponse = new ProxyResponse();
 
@@ -1671,7 +1671,7 @@ namespace ZenlaNia
         }
 
         //Sends a HTTP request to the proxy server and returns a proxy response object.
-        private ProxyResponse SendRequestGetResponse(string proxyServerURL, string command, string data, string _personID)
+        private ProxyResponse SendRequestGetResponse(string proxyServerURL, string command, string data, string personID)
         {
             string xml;
 
@@ -1681,9 +1681,9 @@ namespace ZenlaNia
             {
                 xml += "<Data>" + data + "</Data>";
             }
-            if (_personID != null)
+            if (personID != null)
             {
-                xml += "<PersonID>" + _personID + "</PersonID>";
+                xml += "<PersonID>" + personID + "</PersonID>";
             }
 
 
