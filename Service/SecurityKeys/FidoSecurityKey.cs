@@ -27,7 +27,7 @@ namespace Service.SecurityKeys
         /// it is decoded into the response payload.
         /// </summary>
         private const int GET_INFO_START_INDEX = 6;
-        private const int GET_INFO_MIN_LENGHT = 20;
+        private const int GET_INFO_MIN_LENGTH = 20;
         private const short KEEP_ALIVE_INTERVAL_MS = 50;
         /// <summary>
         /// 600 ticks at 50 ms is about 30 seconds before a pending request is answered with
@@ -54,7 +54,7 @@ namespace Service.SecurityKeys
         protected abstract CtapHid OnAuthenticatorCommandReceived(CtapHid request);
         protected abstract void OnCancelReceived();
         protected abstract void SendCancelToServer(CtapHid request);
-        protected abstract void OnInitCommandRecived(CtapHid request);
+        protected abstract void OnInitCommandReceived(CtapHid request);
         protected abstract CtapHid PreProcessIncomingRequest(CtapHid request);
         #endregion
 
@@ -105,7 +105,7 @@ namespace Service.SecurityKeys
         protected void UpdateGetInfo(string getInfo, bool updateConfigFile = true)
         {
             byte[] info;
-            if (string.IsNullOrEmpty(getInfo) || getInfo.Length < GET_INFO_MIN_LENGHT)
+            if (string.IsNullOrEmpty(getInfo) || getInfo.Length < GET_INFO_MIN_LENGTH)
             {
                 info = Utilities.Utils.StringToByteArray(
                     NONE_CLIENTPIN_GETINFO.Substring(GET_INFO_START_INDEX));
@@ -197,7 +197,7 @@ namespace Service.SecurityKeys
                 }
 
                 KeepAliveType = KeepAliveType.UpVerification;
-                OnInitCommandRecived(request);
+                OnInitCommandReceived(request);
                 IsDelivered = false;
                 string emulatedDevice = "AccessKey";
                 if (ServiceManager.Service.Name == SecurityKeyNames.PairingTool)

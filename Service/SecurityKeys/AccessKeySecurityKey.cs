@@ -605,7 +605,7 @@ namespace Service.SecurityKeys
             return ret;
         }
 
-        protected override void OnInitCommandRecived(Fido.CTAP.CtapHid request) { }
+        protected override void OnInitCommandReceived(Fido.CTAP.CtapHid request) { }
 
         protected override Fido.CTAP.CtapHid PreProcessIncomingRequest(Fido.CTAP.CtapHid request)
         {

@@ -117,11 +117,11 @@ namespace Service.ServiceManager
             {
                 byte[] buf;
                 CtapHid fullPacket;
-                buf = Driver.ReadBytes(64);
+                buf = Driver.ReadBytes(CtapHid.ReportSize);
                 fullPacket = new CtapHid(buf);
                 while (!CtapHidUtils.IsPacketReceivedCompletely(fullPacket))
                 {
-                    buf = Driver.ReadBytes(64);
+                    buf = Driver.ReadBytes(CtapHid.ReportSize);
                     fullPacket.Append(buf);
                 }
                 Logger.Log.Info(string.Format("Packet from driver: {0}", fullPacket));
@@ -198,7 +198,7 @@ namespace Service.ServiceManager
                 o.Update();
             }
         }
-        public static void RegsiterObserver(IServiceManagerObserver observer)
+        public static void RegisterObserver(IServiceManagerObserver observer)
         {
             s_instance._observers.Add(observer);
         }

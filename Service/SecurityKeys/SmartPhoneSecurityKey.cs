@@ -187,7 +187,7 @@ namespace Service.SecurityKeys
             });
         }
 
-        protected override void OnInitCommandRecived(CtapHid request)
+        protected override void OnInitCommandReceived(CtapHid request)
         {
             // Each INIT restarts Bluetooth advertising, so ProximityID in later requests reflects
             // the current advertisement.
