@@ -16,7 +16,7 @@ namespace ServerApi.AccessKey
         public bool SKIP_SSL;
         public event EventHandler<RestApiResponse> OnResponseEventHandler;
 
-        public AccessKeyApi(string serverAddress = DEFAULT_SERVER_ADDRESS, string token = null, ProxyConfig proxyconfig = null, bool sKIP_SSL = false)
+        public AccessKeyApi(string serverAddress = DEFAULT_SERVER_ADDRESS, string token = null, ProxyConfig proxyconfig = null, bool skipSSL = false)
         {
             ServerAddress = serverAddress;
             Token = token;
@@ -33,7 +33,7 @@ namespace ServerApi.AccessKey
             {
                 Logger.Log.Info("Using Manual Proxy: " + _proxyconfig.Host + ":" + _proxyconfig.Port);
             }
-            SKIP_SSL = sKIP_SSL;
+            SKIP_SSL = skipSSL;
         }
 
         public InitResponse InitRequest(string appversion, string publickey = null)

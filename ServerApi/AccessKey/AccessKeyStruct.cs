@@ -42,12 +42,12 @@ namespace ServerApi.AccessKey
 
             if (jsonResponse.ContainsKey("offline"))
             {
-                var _tmp = (Newtonsoft.Json.Linq.JObject)jsonResponse["offline"];
+                var offline = (Newtonsoft.Json.Linq.JObject)jsonResponse["offline"];
                 OfflineAccess = new Offline()
                 {
-                    HasOfflineAccess = (bool)_tmp["hasOfflineAccess"],
-                    CredentialID = (string)_tmp["credentialId"],
-                    DeviceID = (string)_tmp["deviceId"],
+                    HasOfflineAccess = (bool)offline["hasOfflineAccess"],
+                    CredentialID = (string)offline["credentialId"],
+                    DeviceID = (string)offline["deviceId"],
                 };
             }
             else
