@@ -31,7 +31,7 @@ namespace Suprema
         /// Written only by OnCaptureEvent and reset to false at the start of each capture; it may
         /// be set from a callback thread.
         /// </summary>
-        public bool IsFingegrOn;
+        public bool IsFingerOn;
 
         private Config _supremaConfig;
         /// <summary>
@@ -207,7 +207,7 @@ namespace Suprema
                 StatusCode = SupremaScannerStatusCode.ERROR
             };
 
-            IsFingegrOn = false;
+            IsFingerOn = false;
 
             //initialize scanner if it has not been done before
             if (!_scannerInitialized)
@@ -433,11 +433,11 @@ namespace Suprema
         {
             if (e.FingerOn)
             {
-                IsFingegrOn = true;
+                IsFingerOn = true;
             }
             else
             {
-                IsFingegrOn = false;
+                IsFingerOn = false;
             }
 
             return 0;
