@@ -12,7 +12,7 @@ namespace Tests
         [Fact]
         public void ProtoYieldsTheShippedDescriptor()
         {
-            string shipped = File.ReadAllText(Path.Combine(Stands.Root, "006_ServiceManagerGRPC", "src", "ServiceManagerReflection.cs"));
+            string shipped = File.ReadAllText(Path.Combine(Stands.Root, "ServiceManagerGRPC", "ServiceManagerReflection.cs"));
             string chunks = Regex.Match(shipped, @"string\.Concat\((.*?)\)\);", RegexOptions.Singleline).Groups[1].Value;
             string base64 = string.Concat(Regex.Matches(chunks, "\"([^\"]*)\"").Cast<Match>().Select(m => m.Groups[1].Value));
             var expected = FileDescriptorProto.Parser.ParseFrom(Convert.FromBase64String(base64));
